@@ -1,0 +1,13 @@
+namespace TELLETRA {
+    internal static class ApplicationConfiguration {
+        public static void Initialize() {
+            // Visual styles and text rendering must be set before any window is created, or the
+            // call throws.
+            System.Windows.Forms.Application.EnableVisualStyles();
+            System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+            // SystemAware scales by primary monitor DPI at startup; moving between monitors
+            // bitmap-stretches.
+            System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
+        }
+    }
+}
