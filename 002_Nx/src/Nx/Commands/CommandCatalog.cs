@@ -195,7 +195,7 @@ public static class InitCommand {
             var previousShellStatus = !File.Exists(shellNxPath) || NxLauncherScripts.IsRecognizedLauncherScript(shellNxPath)
                 ? "脚本"
                 : "自定义脚本";
-            NxLauncherScripts.WriteLauncherScripts(rootDir, installShell: true, installPowerShell: false, useLocalNugetScript: true);
+            NxLauncherScripts.WriteLauncherScripts(rootDir, includeBash: true, includePowerShell: false, overwriteRecognizedScripts: true);
             AnsiConsole.MarkupLine(previousShellStatus == "脚本" ? "[green]✅ nx 脚本已更新。[/]" : "[grey]检测到自定义 nx 脚本，已保留。[/]");
         }
 
@@ -203,7 +203,7 @@ public static class InitCommand {
         var previousPsStatus = !File.Exists(psNxPath) || NxLauncherScripts.IsRecognizedLauncherScript(psNxPath)
             ? "脚本"
             : "自定义脚本";
-        NxLauncherScripts.WriteLauncherScripts(rootDir, installShell: false, installPowerShell: true, useLocalNugetScript: true);
+        NxLauncherScripts.WriteLauncherScripts(rootDir, includeBash: false, includePowerShell: true, overwriteRecognizedScripts: true);
         AnsiConsole.MarkupLine(previousPsStatus == "脚本" ? "[green]✅ nx.ps1 脚本已更新。[/]" : "[grey]检测到自定义 nx.ps1 脚本，已保留。[/]");
 
         AnsiConsole.MarkupLine("[green]✨ Nx 初始化完成！[/]");
@@ -307,8 +307,8 @@ public static class InitCommand {
         // later keeps them because it only adds, never removes. The server gets a fixed port of
         // 5050.
         config.RunTargets = new Dictionary<string, NxRunTarget> {
-            [projectName] = new NxRunTarget { ProjectPath = serverProject, Port = 5050 },
-            [projectName + ".client"] = new NxRunTarget { ProjectPath = clientProject }
+            [projectName.ToLowerInvariant()] = new NxRunTarget { ProjectPath = serverProject, Port = 5050 },
+            [(projectName + ".client").ToLowerInvariant()] = new NxRunTarget { ProjectPath = clientProject }
         };
 
         return System.Text.Json.JsonSerializer.Serialize(config, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });

@@ -1,0 +1,18 @@
+using System.CommandLine;
+using Nx.Commands;
+using Nx.Engine;
+
+var context = NxContext.Create();
+var root = new RootCommand("NextUI CLI") { Name = "nx" };
+
+root.AddCommand(InitCommand.Create(context));
+root.AddCommand(IdentityCommand.Create(context));
+root.AddCommand(IconCommand.Create(context));
+
+// nx.csx is not loaded for a plain --version, so the launchers read a clean version line.
+if (!(args.Length == 1 && args[0] == "--version"))
+{
+    await NxScriptEngine.LoadProjectScriptsAsync(context, root);
+}
+
+return await root.InvokeAsync(args);

@@ -1,0 +1,141 @@
+using System.Diagnostics;
+using Nx.Engine;
+using static Nx.Tests.NxRunner;
+
+namespace Nx.Tests;
+
+public class CoreTests
+{
+    [Fact]
+    public void Help_lists_the_registered_commands()
+    {
+        var result = Run(TempDir(), "--help");
+        Assert.Equal(0, result.ExitCode);
+        Assert.Contains("nx [command] [options]", result.Output);
+        foreach (var name in new[] { "init", "identity", "icons" }) Assert.Contains($"  {name} ", result.Output);
+    }
+
+    [Fact]
+    public void Version_is_the_first_line_even_with_a_project_script()
+    {
+        var root = TempDir();
+        File.WriteAllText(Path.Combine(root, "nx.csx"), "LogInfo(\"loaded\");");
+        var result = Run(root, "--version");
+        Assert.StartsWith("1.4.0", result.Output.Split('\n')[0]);
+    }
+
+    [Fact]
+    public void Init_writes_config_run_targets_and_launchers_and_keeps_user_edits()
+    {
+        var root = TempDir(null);
+        var app = Path.Combine(root, "MyApp");
+        Write(app, "MyApp.csproj", "<Project Sdk=\"Microsoft.NET.Sdk.Web\" />");
+        Write(app, "Api/Api.csproj", "<Project Sdk=\"Microsoft.NET.Sdk.Web\" />");
+        Write(app, "Api/Properties/launchSettings.json", "{\"profiles\":{\"http\":{\"applicationUrl\":\"http://localhost:5123\"}}}");
+
+        var first = Run(app, "init");
+        Assert.True(first.Has("✅ nx.json 已创建。") && first.Has("✨ Nx 初始化完成！"), first.Output);
+        var config = NxConfig.Load(app);
+        Assert.Equal("MyApp", config.Name);
+        Assert.Equal(5050, config.RunTargets["myapp"].Port);
+        Assert.Equal("Client/MyApp.Client.csproj", config.RunTargets["myapp.client"].ProjectPath);
+        Assert.Equal(5123, config.RunTargets["api"].Port);
+        Assert.StartsWith("#!/bin/bash\n# NextUI CLI Jump Script", File.ReadAllText(Path.Combine(app, "nx")));
+        Assert.True(File.GetUnixFileMode(Path.Combine(app, "nx")).HasFlag(UnixFileMode.UserExecute));
+        Assert.True(File.Exists(Path.Combine(app, "nx.ps1")));
+
+        File.WriteAllText(Path.Combine(app, "nx.json"), File.ReadAllText(Path.Combine(app, "nx.json")).Replace("5123", "6000"));
+        var second = Run(app, "init");
+        Assert.True(second.Has("检测到已有 nx.json，准备补全 runTargets..."), second.Output);
+        Assert.Equal(6000, NxConfig.Load(app).RunTargets["api"].Port);
+    }
+
+    [Fact]
+    public void Project_script_adds_commands_and_a_broken_one_is_reported()
+    {
+        var root = TempDir();
+        File.WriteAllText(Path.Combine(root, "nx.csx"), """
+            var hello = new Command("hello", "Says hello");
+            hello.SetHandler(() => LogSuccess($"Hello from nx.csx! {Context!.Config.Name}"));
+            RootCommand!.AddCommand(hello);
+            """);
+        Assert.Contains("Hello from nx.csx! Shop", Run(root, "hello").Output);
+        Assert.Contains("  hello ", Run(root, "--help").Output);
+
+        File.WriteAllText(Path.Combine(root, "nx.csx"), "this is not C#");
+        var broken = Run(root, "--help");
+        Assert.Contains("加载项目脚本失败", broken.Output);
+        Assert.Contains("  init ", broken.Output);
+    }
+
+    [Fact]
+    public void Bash_launcher_runs_a_source_checkout()
+    {
+        var x = TempDir(null);
+        CopyTree(Path.Combine(RepoRoot, "002_Nx/src/Nx"), Path.Combine(x, "nextui/src/NextUI.Cli"));
+        CopyTree(Path.Combine(RepoRoot, "001_NextUIPublish/src"), Path.Combine(x, "001_NextUIPublish/src"));
+        var app = Path.Combine(x, "MyApp");
+        Write(app, "MyApp.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\" />");
+        Assert.Equal(0, Run(app, "init").ExitCode);
+        File.WriteAllText(Path.Combine(app, "nx.csx"), "LogInfo(\"script loaded\");");
+
+        var startInfo = new ProcessStartInfo(Path.Combine(app, "nx"), "--version")
+        {
+            WorkingDirectory = app, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true
+        };
+        var result = Exec(startInfo);
+        Assert.True(result.Output.StartsWith("1.4.0"), result.Output + result.Error);
+    }
+
+    private static void CopyTree(string from, string to)
+    {
+        foreach (var file in Directory.EnumerateFiles(from, "*", SearchOption.AllDirectories))
+        {
+            var relative = Path.GetRelativePath(from, file);
+            if (relative.Split('/').Any(part => part is "bin" or "obj")) continue;
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(to, relative))!);
+            File.Copy(file, Path.Combine(to, relative));
+        }
+    }
+
+    [Fact]
+    public void Context_finds_the_nearest_nx_json_and_survives_a_broken_one()
+    {
+        var root = TempDir();
+        var sub = Path.Combine(root, "a", "b");
+        Directory.CreateDirectory(sub);
+        Assert.Contains("  init ", Run(sub, "--help").Output);
+        File.WriteAllText(Path.Combine(root, "nx.json"), "{ broken");
+        var result = Run(sub, "--help");
+        Assert.Equal(0, result.ExitCode);
+        Assert.Contains("nx.json", result.Error);
+        Assert.Throws<InvalidOperationException>(() => NxConfig.Load(root));
+    }
+
+    [Fact]
+    public void Config_reads_comments_and_project_type_and_expands_the_feed()
+    {
+        var root = TempDir("{ // comment\n \"projectType\": \"NextUI-App\", \"dist\": \"feed\", }");
+        var context = new NxContext(root);
+        Assert.Equal(ProjectType.NextUIApp, context.Config.GetProjectType());
+        Assert.Equal(Path.GetFileName(root), context.Config.Name);
+        Assert.Equal(Path.Combine(root, "feed"), context.LocalNugetFeed);
+        Assert.True(context.IsNextUIApp && context.IsNextUIRelated);
+
+        var home = new NxContext(TempDir());
+        Assert.Equal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "local-nuget"), home.LocalNugetFeed);
+        Assert.Null(home.Config.GetProjectType());
+    }
+
+    [Fact]
+    public void Shell_captures_output_in_every_positional_form_and_reports_failures()
+    {
+        var quiet = Shell.Run("sh", ["-c", "echo out; echo err >&2; exit 3"], null, true, false, TimeSpan.FromSeconds(10));
+        Assert.Equal(new ProcessResult(3, "out\n", "err\n"), quiet);
+        Assert.Equal(127, Shell.Run("no-such-program-nx", [], null, true).ExitCode);
+        Assert.Throws<InvalidOperationException>(() => Shell.Run("sh", ["-c", "exit 1"], silent: true, throwOnError: true));
+        var slow = Shell.Run("sleep", ["5"], silent: true, timeout: TimeSpan.FromMilliseconds(300));
+        Assert.Equal(-1, slow.ExitCode);
+        Assert.Equal(0, Shell.Run("sh", ["-c", "test \"$X\" = 1"], silent: true, environmentVariables: new Dictionary<string, string> { ["X"] = "1" }).ExitCode);
+    }
+}
