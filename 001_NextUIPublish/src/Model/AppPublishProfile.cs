@@ -354,3 +354,92 @@ public sealed class AppPublishExecution
     [JsonPropertyName("windows")]
     public WindowsExecutionProfile Windows { get; set; } = new();
 }
+
+public sealed class AppPublishVersioning
+{
+    [JsonPropertyName("marketingVersionStrategy")]
+    public string MarketingVersionStrategy { get; set; } = "";
+
+    [JsonPropertyName("versionProjectPath")]
+    public string VersionProjectPath { get; set; } = "";
+
+    [JsonPropertyName("marketingVersion")]
+    public string MarketingVersion { get; set; } = "";
+
+    [JsonPropertyName("buildNumberStrategy")]
+    public string BuildNumberStrategy { get; set; } = "";
+}
+
+public sealed class AppleStoreProfile
+{
+    [JsonPropertyName("apiKeyId")]
+    public string? ApiKeyId { get; set; }
+
+    [JsonPropertyName("apiKeyIdEnv")]
+    public string? ApiKeyIdEnvironmentVariable { get; set; }
+
+    [JsonPropertyName("issuerId")]
+    public string? IssuerId { get; set; }
+
+    [JsonPropertyName("teamId")]
+    public string? TeamId { get; set; }
+
+    [JsonPropertyName("automaticSigning")]
+    public bool AutomaticSigning { get; set; }
+
+    [JsonPropertyName("privateKey")]
+    public SecretValueReference? PrivateKey { get; set; }
+
+    [JsonPropertyName("privateKeyPath")]
+    public string? PrivateKeyPath { get; set; }
+}
+
+public sealed class MicrosoftStoreProfile
+{
+    [JsonPropertyName("tenantId")]
+    public string TenantId { get; set; } = "";
+
+    [JsonPropertyName("clientId")]
+    public string ClientId { get; set; } = "";
+
+    [JsonPropertyName("clientSecret")]
+    public SecretValueReference ClientSecret { get; set; } = new();
+}
+
+/// <summary>
+/// Where a secret is found: an environment variable, a file or a keychain entry. The secret itself
+/// is never stored in the profile.
+/// </summary>
+public sealed class SecretValueReference
+{
+    [JsonPropertyName("env")]
+    public string? EnvironmentVariable { get; set; }
+
+    [JsonPropertyName("file")]
+    public string? File { get; set; }
+
+    [JsonPropertyName("keychainService")]
+    public string? KeychainService { get; set; }
+
+    [JsonPropertyName("keychainAccount")]
+    public string? KeychainAccount { get; set; }
+}
+
+public sealed class WindowsExecutionProfile
+{
+    [JsonPropertyName("mode")]
+    public string Mode { get; set; } = "auto";
+
+    [JsonPropertyName("parallelsVmName")]
+    public string? ParallelsVmName { get; set; }
+
+    [JsonPropertyName("useCurrentUser")]
+    public bool UseCurrentUser { get; set; }
+
+    [JsonPropertyName("remoteRepositoryRoot")]
+    public string? RemoteRepositoryRoot { get; set; }
+
+    /// <summary>The remote repository root trimmed, or null when it is blank.</summary>
+    public string? ResolveRemoteRepositoryRoot() =>
+        string.IsNullOrWhiteSpace(RemoteRepositoryRoot) ? null : RemoteRepositoryRoot.Trim();
+}
