@@ -8,6 +8,8 @@ var root = new RootCommand("NextUI CLI") { Name = "nx" };
 root.AddCommand(InitCommand.Create(context));
 root.AddCommand(IdentityCommand.Create(context));
 root.AddCommand(IconCommand.Create(context));
+root.AddCommand(CheckCommand.Create(context));
+root.AddCommand(LintCommand.Create(context));
 
 // nx.csx is not loaded for a plain --version, so the launchers read a clean version line.
 if (!(args.Length == 1 && args[0] == "--version"))

@@ -26,25 +26,25 @@ public class CheckResult
         Message = message
     };
 
-    public static CheckResult Warning(string checkerId, string checkerName, string message, string? details = null, string? fix = null, string? filePath = null) => new()
+    public static CheckResult Warning(string checkerId, string checkerName, string message, string? details = null, string? suggestion = null, string? filePath = null) => new()
     {
         CheckerId = checkerId,
         CheckerName = checkerName,
         Severity = CheckSeverity.Warning,
         Message = message,
         Details = details,
-        FixSuggestion = fix,
+        FixSuggestion = suggestion,
         FilePath = filePath
     };
 
-    public static CheckResult Error(string checkerId, string checkerName, string message, string? details = null, string? fix = null, string? filePath = null) => new()
+    public static CheckResult Error(string checkerId, string checkerName, string message, string? details = null, string? suggestion = null, string? filePath = null) => new()
     {
         CheckerId = checkerId,
         CheckerName = checkerName,
         Severity = CheckSeverity.Error,
         Message = message,
         Details = details,
-        FixSuggestion = fix,
+        FixSuggestion = suggestion,
         FilePath = filePath
     };
 }

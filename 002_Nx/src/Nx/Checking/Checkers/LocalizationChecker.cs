@@ -85,7 +85,8 @@ public class LocalizationChecker : IProjectChecker
             context.NxContext.RootDirectory,
             "Program.cs",
             SearchOption.AllDirectories)
-            .Where(f => !f.Contains("bin") && !f.Contains("obj"))
+            .Where(f => !Path.GetRelativePath(context.NxContext.RootDirectory, f).Split('/', '\\')
+                .Any(part => part.Equals("bin", StringComparison.OrdinalIgnoreCase) || part.Equals("obj", StringComparison.OrdinalIgnoreCase)))
             .Any(f => Regex.IsMatch(File.ReadAllText(f), @"UseRequestLocalization|AddLocalization|AddNextUILocalization"));
 
         // The resourceDirs.Any() test is always true here because the empty case has already
