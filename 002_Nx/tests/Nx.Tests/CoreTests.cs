@@ -83,6 +83,9 @@ public class CoreTests
         {
             WorkingDirectory = app, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true
         };
+        var first = Exec(startInfo);
+        Assert.Equal("1.4.0", first.Output.Trim().Split('\n')[^1].Split('+')[0]);
+        // Once built, dotnet run prints nothing of its own, so the version is the first line.
         var result = Exec(startInfo);
         Assert.True(result.Output.StartsWith("1.4.0"), result.Output + result.Error);
     }
