@@ -11,6 +11,10 @@ root.AddCommand(IdentityCommand.Create(context));
 root.AddCommand(IconCommand.Create(context));
 root.AddCommand(CheckCommand.Create(context));
 root.AddCommand(LintCommand.Create(context));
+root.AddCommand(BuildCommand.Create(context));
+root.AddCommand(TestCommand.Create(context));
+root.AddCommand(WatchCommand.Create(context));
+root.AddCommand(StopCommand.Create(context));
 
 // nx.csx is not loaded for a plain --version, so the launchers read a clean version line.
 if (!(args.Length == 1 && args[0] == "--version"))

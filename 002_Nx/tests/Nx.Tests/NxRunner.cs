@@ -68,7 +68,7 @@ public static class NxRunner
 public sealed record NxResult(int ExitCode, string Output, string Error)
 {
     /// <summary>The output with Spectre's line wrapping undone, for matching long lines.</summary>
-    public string Text => Regex.Replace(Output, @"\s+", " ");
+    public string Text => Regex.Replace(Regex.Replace(Output, @"\x1b\[[0-9;]*m", ""), @"\s+", " ");
 
     public bool Has(string text) => Text.Contains(Regex.Replace(text, @"\s+", " "));
 }

@@ -55,9 +55,9 @@ public static class BuildCommand
                         CleanProject(context, project.Path);
                         // 清理依赖项目
                         var dependencies = ProjectGraph.GetBuildOrder(context.Config.Projects, projectId);
-                        // GetBuildOrder lists the project itself first, so Skip(1) avoids cleaning
-                        // it twice.
-                        foreach (var dep in dependencies.Skip(1)) // 跳过自身
+                        // GetBuildOrder lists the project itself last, after its dependencies, so
+                        // it is filtered out to avoid cleaning it twice.
+                        foreach (var dep in dependencies.Where(d => d.Id != projectId)) // 跳过自身
                         {
                             CleanProject(context, dep.Path);
                         }

@@ -114,4 +114,25 @@ public static class Shell
 
     public static bool Dotnet(string[] arguments, string? workingDirectory = null, bool silent = false)
         => Run("dotnet", arguments, workingDirectory, silent: silent, showOutput: !silent, timeout: NoTimeout).ExitCode == 0;
+
+    /// <summary>
+    /// macOS only: removes the launchd jobs that nx started for a project (labels
+    /// "nx.&lt;project&gt;.&lt;target&gt;", lower case) and returns how many were removed; 0 elsewhere.
+    /// </summary>
+    public static int StopLaunchdBackgroundJobsForProject(string projectPath)
+    {
+        if (!OperatingSystem.IsMacOS()) return 0;
+        var project = Path.GetFileNameWithoutExtension(projectPath).ToLowerInvariant();
+        var list = Run("launchctl", ["list"], silent: true, timeout: TimeSpan.FromSeconds(10));
+        if (list.ExitCode != 0) return 0;
+        var removed = 0;
+        foreach (var line in list.Output.Split('\n', StringSplitOptions.RemoveEmptyEntries))
+        {
+            var columns = line.Split('\t');
+            var label = columns[^1].Trim();
+            if (!label.StartsWith("nx.", StringComparison.Ordinal) || !label.Contains(project, StringComparison.Ordinal)) continue;
+            if (Run("launchctl", ["remove", label], silent: true, timeout: TimeSpan.FromSeconds(10)).ExitCode == 0) removed++;
+        }
+        return removed;
+    }
 }
