@@ -410,7 +410,7 @@ public static class DocCommand
     /// Maps a doc name to the file name its generated HTML page has in the cache. Both open
     /// handlers depend on this mapping.
     /// </summary>
-    static string SanitizePathName(string name)
+    internal static string SanitizePathName(string name)
     {
         var invalid = Path.GetInvalidFileNameChars();
         // Splitting on invalid file-name characters drops them and joins the surviving pieces with

@@ -64,3 +64,16 @@ public sealed class DocBundleManifest
     /// <c>docs/</c> itself; this lets a publisher declare additions without explicit knowledge of every branch.</summary>
     [JsonPropertyName("scaffoldDirs")] public List<string> ScaffoldDirs { get; init; } = [];
 }
+
+/// <summary>How a bundle's files reach a project; see <see cref="DocBundleManifest.MirrorModeRaw"/>.</summary>
+public enum DocMirrorMode
+{
+    Copy,
+    TwoTree,
+    ManagedBlock
+}
+
+/// <summary>One entry of a manifest's <c>scaffold</c> list; nx reads none of its fields.</summary>
+public sealed class ScaffoldEntry
+{
+}

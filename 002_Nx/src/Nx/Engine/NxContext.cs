@@ -72,7 +72,7 @@ public class NxContext
             var feed = string.IsNullOrWhiteSpace(Config.LocalNugetFeed) ? "~/local-nuget" : Config.LocalNugetFeed.Trim();
             if (feed == "~" || feed.StartsWith("~/") || feed.StartsWith("~\\"))
             {
-                feed = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), feed.Length > 2 ? feed[2..] : "");
+                feed = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile, Environment.SpecialFolderOption.DoNotVerify), feed.Length > 2 ? feed[2..] : "");
             }
             return Path.GetFullPath(feed, RootDirectory);
         }
