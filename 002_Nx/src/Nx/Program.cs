@@ -6,6 +6,8 @@ var context = NxContext.Create();
 var root = new RootCommand("NextUI CLI") { Name = "nx" };
 
 root.AddCommand(InitCommand.Create(context));
+root.AddCommand(NewCommand.Create(context));
+root.AddCommand(DoctorCommand.Create(context));
 root.AddCommand(DocCommand.Create(context));
 root.AddCommand(SyncCommand.Create(context));
 root.AddCommand(AiCommand.Create(context));

@@ -263,10 +263,10 @@ namespace Nx.Commands
             {
                 // The Bash launcher is written only off Windows. The PowerShell launcher below is
                 // always written.
-                NxLauncherScripts.WriteLauncherScripts(targetDir, createUnixLauncher: true, createPowerShellLauncher: false, projectControlledCli: true);
+                NxLauncherScripts.WriteLauncherScripts(targetDir, includeBash: true, includePowerShell: false, overwriteRecognizedScripts: true);
                 AnsiConsole.MarkupLine("  [grey]-[/] 生成 nx 跳板脚本 (Bash)");
             }
-            NxLauncherScripts.WriteLauncherScripts(targetDir, createUnixLauncher: false, createPowerShellLauncher: true, projectControlledCli: true);
+            NxLauncherScripts.WriteLauncherScripts(targetDir, includeBash: false, includePowerShell: true, overwriteRecognizedScripts: true);
             AnsiConsole.MarkupLine("  [grey]-[/] 生成 nx.ps1 跳板脚本 (PowerShell)");
 
             // 生成 nx.csx 并包含示例命令
@@ -285,9 +285,9 @@ RootCommand.AddCommand(helloCmd);
             // 自动安装设计规范（spec-kit 模板 + 项目首个 feature 工作区）
             try
             {
-                // yes: false is passed through to the bundle installer. Any exception is
-                // downgraded to a warning so project creation still counts as successful.
-                SyncCommand.AddBundle(targetDir, projectName, "spec-kit", yes: false);
+                // The bundle is installed for real (not a preview) and reports to the console. Any
+                // exception is downgraded to a warning so project creation still counts as successful.
+                SyncCommand.AddBundle(targetDir, projectName, "spec-kit", preview: false, console: AnsiConsole.Console);
                 AnsiConsole.MarkupLine("  [grey]-[/] 安装 spec-kit 设计规范 (docs/specs/kit + app)");
             }
             catch (Exception ex)

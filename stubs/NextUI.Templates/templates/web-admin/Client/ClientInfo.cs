@@ -1,0 +1,6 @@
+namespace NextUIApp.Client;
+
+public static class ClientInfo
+{
+    public const string Name = "NextUIApp.Client";
+}
