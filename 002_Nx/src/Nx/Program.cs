@@ -19,6 +19,7 @@ root.AddCommand(BuildCommand.Create(context));
 root.AddCommand(TestCommand.Create(context));
 root.AddCommand(WatchCommand.Create(context));
 root.AddCommand(StopCommand.Create(context));
+root.AddCommand(DeployCommand.Create(context));
 root.AddCommand(SampleXLinuxPublishCommand.Create(context));
 
 // nx.csx is not loaded for a plain --version, so the launchers read a clean version line.

@@ -509,7 +509,7 @@ $"fi";
             return;
         }
 
-        Rsync(context, host, files, $"{resolved.Environment.AppRoot}/", dryRun);
+        Rsync(context, host, files, $"{resolved.Environment.AppRoot}/", dryRun, relative: true);
     }
 
     private static IEnumerable<string> ResolveSupportFiles(NxDeployDockerComposeConfig docker)
@@ -536,9 +536,17 @@ $"fi";
         IReadOnlyList<string> sources,
         string remoteDestination,
         bool dryRun,
-        bool delete = false)
+        bool delete = false,
+        bool relative = false)
     {
         List<string> args = ["-az"];
+        // -R keeps each source's relative path, so a compose file in a subfolder lands in the same
+        // subfolder under appRoot, where the remote compose command looks for it.
+        if (relative)
+        {
+            args.Add("-R");
+        }
+
         if (delete)
         {
             args.Add("--delete");
@@ -769,7 +777,7 @@ $"fi";
     }
 
     [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    private static string CreateReleaseId(string rootDirectory)
+    internal static string CreateReleaseId(string rootDirectory)
     {
         string gitShortSha = TryGetGitShortSha(rootDirectory);
         // Example id: 20240101120000-1-2-3-abc1234, made of a UTC timestamp, the display version

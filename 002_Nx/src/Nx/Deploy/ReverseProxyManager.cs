@@ -222,9 +222,9 @@ internal static class ReverseProxyManager
     [ExcludeFromCodeCoverage]
     private static string? QueryNginxVersion(NxDeployHost host)
     {
-        // The second nginx call sends stderr to stdout because nginx -v prints its version on
-        // stderr.
-        var result = ExecuteCommand(host, "nginx -v 2>/dev/null || /usr/sbin/nginx -v 2>&1 || true", TimeSpan.FromSeconds(30), silent: true);
+        // nginx -v prints its version on stderr, so both calls send stderr to stdout; grep keeps
+        // only the version line, not a shell's "command not found".
+        var result = ExecuteCommand(host, "(nginx -v || /usr/sbin/nginx -v) 2>&1 | grep -m1 'nginx version' || true", TimeSpan.FromSeconds(30), silent: true);
         return string.IsNullOrWhiteSpace(result.Output) ? null : result.Output.Trim();
     }
 
