@@ -5,9 +5,6 @@ namespace TELLETRA {
             // call throws.
             System.Windows.Forms.Application.EnableVisualStyles();
             System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-            // SystemAware scales by primary monitor DPI at startup; moving between monitors
-            // bitmap-stretches.
-            System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
         }
     }
 }

@@ -378,7 +378,7 @@ namespace TELLETRA
 
             // At 96 DPI a grid cell is 32 px. At 144 DPI it is 48 px. Every pixel and grid
             // conversion uses this value.
-            dpiscale = DeviceDpi*32/96;
+            using (Graphics dpiGraphics = CreateGraphics()) dpiscale = (int)dpiGraphics.DpiX*32/96;
             Bitmap b = new Bitmap(m*dpiscale, n*dpiscale);
 
             Graphics g = Graphics.FromImage(b);
@@ -558,6 +558,7 @@ namespace TELLETRA
                 if (!t.center)
                     t.location.X -= t.text.Length / 4;
             }
+            layoutChanged = true;
             DrawTrack();
         }
 
@@ -594,73 +595,84 @@ namespace TELLETRA
             openFileDialog.RestoreDirectory = true;
 
             if (openFileDialog.ShowDialog() == DialogResult.OK) {
-
-                // Read the file text
-                string info = System.IO.File.ReadAllText(openFileDialog.FileName);
-
-                // Clean it up history
-
-                info = info.Replace("SMAINOFF", "MAIN_POSITION_OFFON");
-                info = info.Replace("SSHUNTOFF", "MAIN_POSITION_ONOFF");
-                info = info.Replace("SALLON", "MAIN_POSITION_ONON");
-                info = info.Replace("SHUNTON", "POSITIONON");
-                info = info.Replace("SHUNTOFF", "POSITIONOFF");
-
-                // Write it back to the file.
-                System.IO.File.WriteAllText(openFileDialog.FileName, info);
-
-                layoutdata.trackdata.Clear();
-                layoutdata.routedata.Clear();
-                layoutdata.textdata.Clear();
-                var serializer = new XmlSerializer(typeof(LayoutData));
-                var reader = new FileStream(openFileDialog.FileName, FileMode.Open);
-                layoutdata = (LayoutData)serializer.Deserialize(reader);
-                if(layoutdata == null) {
-                    layoutdata = new LayoutData();
-                }
-                reader.Close();
-
-
-                scaleCB.Text = layoutdata.scale.ToString() + "%";
-
-                // state and pointdata are not saved (XmlIgnore). After loading, every tile is
-                // unmarked and every point is unknown, so the first route sends every point.
-                foreach (TrackData d in layoutdata.trackdata) {
-                    d.state = 0;
-                    d.pointdata = Direction.UNKNOWN;
-                }
-
-                // inuse is saved, so it is cleared here to stop loaded routes being treated as
-                // set.
-                foreach (RouteData r in layoutdata.routedata) {
-                    r.inuse = false;
-                }
-
-                DrawTrack();
-                this.Size = new Size(layoutdata.FormWidth, layoutdata.FormHeight);
-
-                setOperateMode(layoutdata.operatemode);
-                layoutChanged = false;
-
-                // Routes that point at missing or changed blocks are pruned straight after
-                // loading.
-                CheckRoutesTable();
+                OpenLayout(openFileDialog.FileName);
             }
+        }
+
+        /// <summary>
+        /// File>Open after the dialog: rewrites legacy type names in the file, loads it and resets
+        /// the run-time state.
+        /// </summary>
+        internal void OpenLayout(string fileName) {
+            // Read the file text
+            string info = System.IO.File.ReadAllText(fileName);
+
+            // Clean it up history
+
+            info = info.Replace("SMAINOFF", "MAIN_POSITION_OFFON");
+            info = info.Replace("SSHUNTOFF", "MAIN_POSITION_ONOFF");
+            info = info.Replace("SALLON", "MAIN_POSITION_ONON");
+            info = info.Replace("SHUNTON", "POSITIONON");
+            info = info.Replace("SHUNTOFF", "POSITIONOFF");
+
+            // Write it back to the file.
+            System.IO.File.WriteAllText(fileName, info);
+
+            layoutdata.trackdata.Clear();
+            layoutdata.routedata.Clear();
+            layoutdata.textdata.Clear();
+            var serializer = new XmlSerializer(typeof(LayoutData));
+            var reader = new FileStream(fileName, FileMode.Open);
+            layoutdata = (LayoutData)serializer.Deserialize(reader);
+            if(layoutdata == null) {
+                layoutdata = new LayoutData();
+            }
+            reader.Close();
+
+
+            scaleCB.Text = layoutdata.scale.ToString() + "%";
+
+            // state and pointdata are not saved (XmlIgnore). After loading, every tile is
+            // unmarked and every point is unknown, so the first route sends every point.
+            foreach (TrackData d in layoutdata.trackdata) {
+                d.state = 0;
+                d.pointdata = Direction.UNKNOWN;
+            }
+
+            // inuse is saved, so it is cleared here to stop loaded routes being treated as
+            // set.
+            foreach (RouteData r in layoutdata.routedata) {
+                r.inuse = false;
+            }
+
+            DrawTrack();
+            this.Size = new Size(layoutdata.FormWidth, layoutdata.FormHeight);
+
+            setOperateMode(layoutdata.operatemode);
+            layoutChanged = false;
+
+            // Routes that point at missing or changed blocks are pruned straight after
+            // loading.
+            CheckRoutesTable();
         }
 
         private void saveToolStripMenuItem_Click(object sender, EventArgs e) {
             SaveFileDialog saveFileDialog = new SaveFileDialog();
             saveFileDialog.Filter = "nx files (*.xml)|*.xml|All files (*.*)|*.*";
             if (saveFileDialog.ShowDialog() == DialogResult.OK) {
-                var serializer = new XmlSerializer(typeof(LayoutData));
-                var writer = new StreamWriter(saveFileDialog.FileName);
-                var xwriter = new XmlTextWriter(writer);
-
-                serializer.Serialize(xwriter, layoutdata); 
-                writer.Close();
-
-                layoutChanged=false;
+                SaveLayout(saveFileDialog.FileName);
             }
+        }
+
+        internal void SaveLayout(string fileName) {
+            var serializer = new XmlSerializer(typeof(LayoutData));
+            var writer = new StreamWriter(fileName);
+            var xwriter = new XmlTextWriter(writer);
+
+            serializer.Serialize(xwriter, layoutdata); 
+            writer.Close();
+
+            layoutChanged=false;
         }
 
 private void newToolStripMenuItem_Click(object sender, EventArgs e)
@@ -1603,6 +1615,7 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
                                 if (++MouseTrack.state == 2) {
 
                                     MouseTrack.state = 0;
+                                    layoutChanged = true;
 
                                     switch (MouseTrack.tracktype) {
                                         case TrackType.LEFT:
@@ -1830,8 +1843,7 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
         private void showRoutesToToolStripMenuItem_Click(object sender, EventArgs e) {
             if (MouseTrack != null && MouseTrack.tracktype == TrackType.BUTTON) {
                 foreach (RouteData r in layoutdata.routedata) {
-                    from = MouseTrack.blocknumber;
-                    if (from == r.to) {
+                    if (MouseTrack.blocknumber == r.to) {
                         SetNXRoute(r);
                         Thread.Sleep(2000);
                         ClearNXRoute(r);
@@ -1929,6 +1941,7 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
                     if( tr.location == tr1.location ) {
                         layoutdata.trackdata.Remove(tr);
                         nd++;
+                        break;
                     }
                 }
             }
@@ -2444,7 +2457,7 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
         public static bool LenzOK = false;
         public static int LenzError = -1;
         public static void Lenzinputtaskloop() {
-            byte[] Incnt = new byte[32];
+            byte[] Incnt = new byte[256];
             int incnt = 0;
 
             // The loop runs until LenzShutdown is set. FormClosing and OpenLenzComPort set it and
@@ -2459,9 +2472,9 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
                     if( LenzInterface == 2 && socket != null ) { // Ethernet Lenz
                         incnt = socket.Receive(Incnt);
                     } else 
-                    if (LenzCom != null && LenzCom.IsOpen) {
+                    if (LenzCom != null && LenzCom.IsOpen && LenzCom.BytesToRead > 0) {
                         Lenzline = LenzCom.ReadExisting();
-                        incnt = Lenzline.Length;
+                        incnt = Math.Min(Lenzline.Length, Incnt.Length);
                         for (int j = 0; j < incnt; j++) {
                             Incnt[j] = (byte)Lenzline[j];
                         }
@@ -2480,12 +2493,15 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
                     // The command station sends no frame delimiters. Leading bytes are dropped one
                     // at a time until the buffer starts with 0xFF or 0x3F, and the header is then
                     // read from index 2.
-                    while(Incnt[0] != 0xff && Incnt[0] != 0x3f) {
+                    while(incnt > 0 && Incnt[0] != 0xff && Incnt[0] != 0x3f) {
                         for(int j = 0; j < (incnt - 1); j++) {
                             Incnt[j] = Incnt[j+1];
                         }
                         incnt--;
                     }
+                    // A read with no sync byte left (a bare reply, or the tail of a frame split
+                    // across two reads) is dropped.
+                    if (incnt <= 0) break;
                     // Index 2 holds the header after the two sync bytes. Indexes 3 and 4 hold data
                     // or the XOR byte, which the matches below compare in pairs.
                     if( Incnt[2] == 1 ) {       /* message 01 */

@@ -77,7 +77,7 @@ namespace TELLETRA
                 {
                     // line keeps partial frames between reads, so a frame split across reads is
                     // still parsed.
-                    line += com.ReadExisting();
+                    if (com.BytesToRead > 0) line += com.ReadExisting();
                 }
                 catch
                 {

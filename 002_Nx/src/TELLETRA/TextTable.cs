@@ -63,6 +63,7 @@ namespace TELLETRA
                     tempstr = "";
                 Form1.layoutdata.textdata.Add(new Form1.TextData(tempstr, new Point(tempX,tempY), istocenter));
             }
+            Form1.layoutChanged = true;
             this.Close();
         }
 
