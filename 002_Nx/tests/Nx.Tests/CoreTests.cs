@@ -12,7 +12,10 @@ public class CoreTests
         var result = Run(TempDir(), "--help");
         Assert.Equal(0, result.ExitCode);
         Assert.Contains("nx [command] [options]", result.Output);
-        foreach (var name in new[] { "init", "identity", "icons" }) Assert.Contains($"  {name} ", result.Output);
+        foreach (var name in new[] { "init", "new", "doctor", "doc", "sync", "ai", "identity", "icons", "check", "lint", "build", "test", "watch", "stop", "deploy", "samplex-linux" })
+            {
+                Assert.Contains($"  {name} ", result.Output);
+            }
     }
 
     [Fact]
