@@ -69,7 +69,7 @@ public class AiTests
     public void Claude_api_provider_posts_to_the_configured_server_and_shows_tokens()
     {
         var root = Project();
-        var port = 18200 + Random.Shared.Next(700);
+        var port = FreePort();
         using var standin = Process.Start(new ProcessStartInfo("python3", [Path.Combine(RepoRoot, "stubs/ai/anthropic_messages_standin.py"), "--port", port.ToString()]) { RedirectStandardError = true })!;
         try
         {

@@ -13,7 +13,7 @@ namespace Nx.Tests;
 public class DeployFixture : IDisposable
 {
     public string State { get; } = TempDir(null);
-    public int SshPort { get; } = 22000 + Random.Shared.Next(2000);
+    public int SshPort { get; } = FreePort();
     public string Stubs { get; } = Path.Combine(RepoRoot, "stubs");
 
     public DeployFixture()
@@ -157,7 +157,7 @@ public class DeployTests(DeployFixture fixture) : IClassFixture<DeployFixture>
     [Fact]
     public void Service_target_publishes_flips_current_restarts_and_guards_downgrades()
     {
-        var port = 19000 + Random.Shared.Next(1000);
+        var port = FreePort();
         var (root, appRoot) = Sample(port);
         using var app = Serve(port, "Hello World!");
         try
@@ -188,7 +188,7 @@ public class DeployTests(DeployFixture fixture) : IClassFixture<DeployFixture>
     [Fact]
     public void Proxy_config_renders_and_proxy_sync_installs_tests_and_restores_nginx_configs()
     {
-        var appPort = 20000 + Random.Shared.Next(1000);
+        var appPort = FreePort();
         var (root, _) = Sample();
         var name = "nx" + Guid.NewGuid().ToString("N")[..8];
         var configPath = $"/etc/nginx/conf.d/{name}.conf";

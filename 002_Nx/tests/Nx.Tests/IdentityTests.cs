@@ -11,7 +11,7 @@ public class IdentityTests
     {
         var root = TempDir();
         Assert.Equal(0, Run(root, "identity", "init", "--mock").ExitCode);
-        var port = 56000 + Random.Shared.Next(2000);
+        var port = FreePort();
         var path = Path.Combine(root, ".nextui/identity.json");
         var json = JsonNode.Parse(File.ReadAllText(path))!;
         json["dataServer"]!["port"] = port;
@@ -149,7 +149,7 @@ public class IdentityTests
         Run(root, "identity", "init", "--keycloak");
         Assert.True(Run(root, "identity", "doctor").Has("✗ fields: authority still holds a placeholder"));
 
-        var port = 18100 + Random.Shared.Next(800);
+        var port = FreePort();
         Write(root, ".nextui/identity.json", $"{{\"mode\":\"keycloak\",\"authority\":\"http://127.0.0.1:{port}/realms/nextui\",\"clientId\":\"nextui-app\",\"dataServer\":{{\"host\":\"127.0.0.1\",\"port\":1,\"database\":\"\",\"user\":\"\"}}}}");
         using var standin = Process.Start(new ProcessStartInfo("python3", [Path.Combine(RepoRoot, "stubs/identity/oidc_discovery_standin.py"), "--port", port.ToString()])
         {

@@ -49,6 +49,16 @@ public static class NxRunner
         return new NxResult(process.ExitCode, output.Result, error.Result);
     }
 
+    /// <summary>A loopback port that nothing listens on right now.</summary>
+    public static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
     public static string TempDir(string? nxJson = "{\"name\":\"Shop\"}")
     {
         var dir = Path.Combine(Path.GetTempPath(), "nx-tests", Guid.NewGuid().ToString("N")[..10]);

@@ -118,7 +118,7 @@ public class RunTests
     [Fact]
     public void Watch_serves_the_app_and_stop_frees_its_port()
     {
-        var port = 15000 + Random.Shared.Next(3000);
+        var port = FreePort();
         var root = Sample(port);
         Write(root, "WebApp/bin/marker", "x");
         var startInfo = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "nx.dll"), "watch", "app", "--clean"])
