@@ -16,7 +16,7 @@ internal sealed class CliAiProvider : AiProviderBase
         Name = name;
         _command = command;
         _argumentsBeforePrompt = argumentsBeforePrompt;
-        _path = new Lazy<string?>(() => FindOnPath(command));
+        _path = new Lazy<string?>(() => Shell.FindOnPath(command));
     }
 
     public override string Name { get; }
@@ -33,20 +33,4 @@ internal sealed class CliAiProvider : AiProviderBase
             : $"{Name} exited with code {result.ExitCode}";
         return AiResponse.Fail(message);
     });
-
-    internal static string? FindOnPath(string command)
-    {
-        var extensions = OperatingSystem.IsWindows()
-            ? ["", .. (Environment.GetEnvironmentVariable("PATHEXT") ?? ".EXE;.CMD;.BAT").Split(';', StringSplitOptions.RemoveEmptyEntries)]
-            : new[] { "" };
-        foreach (var dir in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
-        {
-            foreach (var extension in extensions)
-            {
-                var candidate = Path.Combine(dir, command + extension);
-                if (File.Exists(candidate)) return candidate;
-            }
-        }
-        return null;
-    }
 }

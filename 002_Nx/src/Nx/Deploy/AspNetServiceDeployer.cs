@@ -52,7 +52,7 @@ internal static class AspNetServiceDeployer
                 issues.Add($"Deploy target '{name}' 存在空的 host 配置。");
             }
 
-            if (!string.IsNullOrWhiteSpace(host.OperatingSystem) && !IsLinuxLabel(host.OperatingSystem))
+            if (!string.IsNullOrWhiteSpace(host.OperatingSystem) && !DockerComposeDeployer.IsLinuxLabel(host.OperatingSystem))
             {
                 issues.Add($"Deploy target '{name}' 当前仅支持部署到 Linux 主机。");
             }
@@ -219,40 +219,17 @@ $"systemctl restart '{Quote(unit)}'";
 
     private static void CopyRelease(NxContext context, NxDeployHost host, string publishDirectory, string releaseDirectory, bool dryRun)
     {
-        if (IsLocal(host))
+        if (!IsLocal(host))
         {
-            if (dryRun)
-            {
-                AnsiConsole.MarkupLine($"[grey]dry-run: copy {publishDirectory.EscapeMarkup()} → {releaseDirectory.EscapeMarkup()}[/]");
-                return;
-            }
-            foreach (var file in Directory.EnumerateFiles(publishDirectory, "*", SearchOption.AllDirectories))
-            {
-                var target = Path.Combine(releaseDirectory, Path.GetRelativePath(publishDirectory, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-                File.Copy(file, target, overwrite: true);
-            }
-            return;
+            DockerComposeDeployer.RsyncDirectory(context, host, publishDirectory, $"{releaseDirectory}/", dryRun, delete: true);
         }
-
-        List<string> args = ["-az", "--delete"];
-        if (host.Port is not null)
+        else if (dryRun)
         {
-            args.Add("-e");
-            args.Add($"ssh -p {host.Port.Value}");
+            AnsiConsole.MarkupLine($"[grey]dry-run: copy {publishDirectory.EscapeMarkup()} → {releaseDirectory.EscapeMarkup()}[/]");
         }
-        args.Add(publishDirectory.TrimEnd(Path.DirectorySeparatorChar) + "/");
-        args.Add($"{Authority(host)}:{releaseDirectory}/");
-        if (dryRun)
+        else
         {
-            AnsiConsole.MarkupLine("[grey]dry-run: rsync " + string.Join(" ", args).EscapeMarkup() + "[/]");
-            return;
-        }
-
-        var result = Shell.Run("rsync", [.. args], context.RootDirectory, false, true, TimeSpan.FromMinutes(10), null, true);
-        if (result.ExitCode != 0)
-        {
-            throw new InvalidOperationException($"rsync failed with exit code {result.ExitCode}.");
+            DockerComposeDeployer.CopyDirectory(publishDirectory, releaseDirectory);
         }
     }
 
@@ -276,14 +253,10 @@ $"systemctl restart '{Quote(unit)}'";
         return result;
     }
 
-    private static string Authority(NxDeployHost host) =>
-        string.IsNullOrWhiteSpace(host.User) ? host.Host.Trim() : $"{host.User.Trim()}@{host.Host.Trim()}";
+    private static string Authority(NxDeployHost host) => DockerComposeDeployer.BuildRemoteAuthority(host);
 
     private static string DescribeHost(NxDeployHost host) =>
         IsLocal(host) ? "local" : host.Port is null ? Authority(host) : $"{Authority(host)}:{host.Port.Value}";
 
-    private static string Quote(string value) => value.Replace("'", "'\"'\"'");
-
-    private static bool IsLinuxLabel(string value) =>
-        value.Trim().ToLowerInvariant() is "linux" or "rocky" or "ubuntu" or "debian" or "centos" or "rhel" or "sles" or "almalinux";
+    private static string Quote(string value) => DockerComposeDeployer.EscapeForSingleQuotedBash(value);
 }

@@ -571,7 +571,7 @@ $"fi";
     }
 
     [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    private static void RsyncDirectory(
+    internal static void RsyncDirectory(
         NxContext context,
         NxDeployHost host,
         string sourceDirectory,
@@ -759,7 +759,7 @@ $"fi";
         }
     }
 
-    private static void CopyDirectory(string sourceDirectory, string destinationDirectory)
+    internal static void CopyDirectory(string sourceDirectory, string destinationDirectory)
     {
         foreach (string dir in Directory.GetDirectories(sourceDirectory, "*", SearchOption.AllDirectories))
         {
@@ -829,7 +829,7 @@ $"fi";
         return docker.UseSudo ? "sudo " : string.Empty;
     }
 
-    private static string BuildRemoteAuthority(NxDeployHost host)
+    internal static string BuildRemoteAuthority(NxDeployHost host)
     {
         return string.IsNullOrWhiteSpace(host.User)
             ? host.Host.Trim()
@@ -867,7 +867,7 @@ $"fi";
             : joined;
     }
 
-    private static string EscapeForSingleQuotedBash(string value)
+    internal static string EscapeForSingleQuotedBash(string value)
     {
         // Closes the single quote, emits a double-quoted quote, then reopens, so a value placed
         // inside '...' in a remote bash script keeps any apostrophe literally. Example: it's
@@ -886,7 +886,7 @@ $"fi";
         return new string(value.Select(ch => char.IsLetterOrDigit(ch) || ch is '-' or '.' ? ch : '-').ToArray()).Trim('-');
     }
 
-    private static bool IsLinuxLabel(string value)
+    internal static bool IsLinuxLabel(string value)
     {
         if (string.IsNullOrWhiteSpace(value))
         {

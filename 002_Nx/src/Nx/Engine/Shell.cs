@@ -112,6 +112,23 @@ public static class Shell
         return result;
     }
 
+    /// <summary>The full path of a program found in a PATH folder (on Windows also with the PATHEXT endings); null when absent.</summary>
+    public static string? FindOnPath(string command)
+    {
+        var extensions = OperatingSystem.IsWindows()
+            ? ["", .. (Environment.GetEnvironmentVariable("PATHEXT") ?? ".EXE;.CMD;.BAT").Split(';', StringSplitOptions.RemoveEmptyEntries)]
+            : new[] { "" };
+        foreach (var dir in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
+        {
+            foreach (var extension in extensions)
+            {
+                var candidate = Path.Combine(dir, command + extension);
+                if (File.Exists(candidate)) return candidate;
+            }
+        }
+        return null;
+    }
+
     public static bool Dotnet(string[] arguments, string? workingDirectory = null, bool silent = false)
         => Run("dotnet", arguments, workingDirectory, silent: silent, showOutput: !silent, timeout: NoTimeout).ExitCode == 0;
 

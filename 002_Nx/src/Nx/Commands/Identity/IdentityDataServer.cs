@@ -64,11 +64,8 @@ internal static class IdentityDataServer
     /// <summary>The program on PATH, else the newest /usr/lib/postgresql/&lt;version&gt;/bin/&lt;name&gt;.</summary>
     public static string? FindTool(string name)
     {
-        foreach (var dir in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
-        {
-            var candidate = Path.Combine(dir, name);
-            if (File.Exists(candidate)) return candidate;
-        }
+        var onPath = Shell.FindOnPath(name);
+        if (onPath != null) return onPath;
         const string pgRoot = "/usr/lib/postgresql";
         if (!Directory.Exists(pgRoot)) return null;
         return Directory.GetDirectories(pgRoot)
