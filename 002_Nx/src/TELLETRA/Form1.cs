@@ -2642,7 +2642,7 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
                     // If the read held only this frame, nothing is moved and incnt falls to zero
                     // or below, which ends the inner loop.
                     if( incnt > pktlen ) {
-                        for(int j = 0; j < pktlen; j++) {
+                        for(int j = 0; j < incnt - pktlen; j++) {
                             Incnt[j] = (byte)Incnt[j + pktlen];
                         }
                     }

@@ -60,7 +60,6 @@ namespace TELLETRA
             // okButton
             // 
             okButton = new Button();
-            okButton.DialogResult = DialogResult.OK;
             okButton.Location = new Point(120, 424);
             okButton.Name = "okButton";
             okButton.Size = new Size(75, 23);

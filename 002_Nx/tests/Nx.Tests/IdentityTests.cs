@@ -174,6 +174,11 @@ public class IdentityTests
         Assert.Equal(1, down.ExitCode);
         Assert.True(down.Has("✗ discovery"), down.Output);
 
+        Write(root, ".nextui/identity.json", "{\"mode\":\"keycloak\",\"authority\":\"localhost:18081/realms/nextui\",\"clientId\":\"nextui-app\",\"dataServer\":{\"host\":\"127.0.0.1\",\"port\":1,\"database\":\"d\",\"user\":\"u\"}}");
+        var schemeless = Run(root, "identity", "doctor");
+        Assert.True(schemeless.ExitCode == 1 && schemeless.Has("✗ fields: authority is not an absolute http(s) URL")
+            && schemeless.Has("DataServer 127.0.0.1:1 not answering") && schemeless.Has("identity doctor: 3 passed, 3 failed"), schemeless.Output + schemeless.Error);
+
         Write(root, ".nextui/identity.json", "{ broken");
         Assert.True(Run(root, "identity", "doctor").Has("✗ invalid JSON"));
     }

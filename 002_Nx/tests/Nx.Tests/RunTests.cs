@@ -98,7 +98,7 @@ public class RunTests
     [Fact]
     public void Test_runs_the_orchestrator_script_or_dotnet_test_per_project()
     {
-        var root = TempDir();
+        var root = Path.Combine(TempDir(null), "my-e2e-work");
         Write(root, "tests/run-all.sh", "echo \"run-all $*\"\nexit ${RUNALL_EXIT:-0}\n");
         Assert.Contains("run-all full X", Run(root, "test", "--all", "--filter", "X").Output);
         Assert.Contains("run-all fast", Run(root, "test").Output);

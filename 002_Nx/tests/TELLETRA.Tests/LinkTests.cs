@@ -250,6 +250,9 @@ namespace TELLETRA.Tests
                     Assert.True(Peer.Until(() => Form1.LenzTrackPower == 1));
                     station.Send(Enumerable.Repeat((byte)0x20, 40).Concat(new byte[] { 0xff, 0xfd, 0x61, 0x00, 0x61 }).ToArray());
                     Assert.True(Peer.Until(() => Form1.LenzTrackPower == 0));
+
+                    station.Send(new byte[] { 0xff, 0xfd, 0x61, 0x01, 0x60, 0xff, 0xfd, 0x44, 0x03, 0x00, 0x02, 0x01, 0x44 });
+                    Assert.True(Peer.Until(() => Form1.LenzTrackPower == 1 && (Form1.FindbyBlock(2).state & 2) == 2));
                 }
             }
             finally

@@ -182,15 +182,25 @@ namespace TELLETRA.Tests
                 Form1.layoutChanged = false;
                 using (var properties = new TrackProperties())
                 {
-                    Field<TextBox>(properties, "dccBox").Text = "x";
-                    Call(properties, "okButton_Click", properties, EventArgs.Empty);
-                    Assert.Equal(DialogResult.None, properties.DialogResult);
-                    Assert.False(Form1.layoutChanged);
-
-                    Field<TextBox>(properties, "dccBox").Text = "12";
-                    Field<TextBox>(properties, "cbusBox").Text = "300, 4";
-                    Field<DataGridView>(properties, "signalGrid").Rows[0].Cells[2].Value = "0";
-                    Call(properties, "okButton_Click", properties, EventArgs.Empty);
+                    string seen = null;
+                    properties.Shown += (s, e) =>
+                    {
+                        Field<TextBox>(properties, "dccBox").Text = "x";
+                        Field<Button>(properties, "okButton").PerformClick();
+                        var later = new Timer { Interval = 300, Enabled = true };
+                        later.Tick += (t, a) =>
+                        {
+                            later.Dispose();
+                            seen = properties.Visible + " " + Field<Label>(properties, "errorLabel").Text + " " + Form1.layoutChanged;
+                            Field<TextBox>(properties, "dccBox").Text = "12";
+                            Field<TextBox>(properties, "cbusBox").Text = "300, 4";
+                            Field<DataGridView>(properties, "signalGrid").Rows[0].Cells[2].Value = "0";
+                            Field<Button>(properties, "okButton").PerformClick();
+                        };
+                    };
+                    Assert.Equal(DialogResult.OK, properties.ShowDialog());
+                    Assert.StartsWith("True Bad number", seen);
+                    Assert.EndsWith("False", seen);
                 }
                 Form1.TrackData t = Form1.FindbyBlock(4);
                 Assert.Equal((12, new Point(300, 4)), (t.dccaddress, t.cbusaddress));

@@ -91,7 +91,7 @@ public class NxContext
         return Directory.EnumerateFiles(TestsDirectory, TestsPattern, SearchOption.AllDirectories)
             .Where(path => !Path.GetRelativePath(TestsDirectory, path).Split('/', '\\')
                 .Any(part => part.Equals("bin", StringComparison.OrdinalIgnoreCase) || part.Equals("obj", StringComparison.OrdinalIgnoreCase)))
-            .Where(path => all || !TestsExclude.Any(token => path.Contains(token, StringComparison.OrdinalIgnoreCase)))
+            .Where(path => all || !TestsExclude.Any(token => Path.GetRelativePath(TestsDirectory, path).Contains(token, StringComparison.OrdinalIgnoreCase)))
             .OrderBy(path => path, StringComparer.Ordinal)
             .ToList();
     }

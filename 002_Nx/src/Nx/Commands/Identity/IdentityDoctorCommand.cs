@@ -118,7 +118,7 @@ public static class IdentityDoctorCommand
                 ? null
                 : $"issuer '{issuer}' does not match the authority";
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or InvalidOperationException or UriFormatException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or InvalidOperationException or UriFormatException or NotSupportedException)
         {
             return ex.Message;
         }
