@@ -20,22 +20,7 @@ foreach (var platform in Enum.GetValues<AppPlatform>())
     Console.WriteLine($"  {AppPlatformParser.ToConfigKey(platform),-12} store format: {profile.GetPlatformProfile(platform).StoreFormat}");
 }
 
-// 2. Resolve the architectures each platform builds for a destination.
-foreach (var (platform, destination) in new[] { (AppPlatform.Windows, PublishDestinationKind.Store), (AppPlatform.Android, PublishDestinationKind.Device), (AppPlatform.Ios, PublishDestinationKind.Simulator), (AppPlatform.Ios, PublishDestinationKind.Local) })
-{
-    var resolved = AppArchitectureResolver.ResolveForBuild(new AppPublishRequest
-    {
-        RepositoryRoot = root,
-        ProjectPath = "Notes/Notes.csproj",
-        ProfilePath = profilePath,
-        Profile = profile,
-        Platform = platform,
-        Destination = destination
-    });
-    Console.WriteLine($"Architectures {platform}/{destination}: [{string.Join(", ", resolved)}]");
-}
-
-// 3. Save a store-upload receipt and load it again.
+// 2. Save a store-upload receipt and load it again.
 var request = new AppPublishRequest
 {
     RepositoryRoot = root,
@@ -51,7 +36,7 @@ receipts.Save(request, receipt);
 Console.WriteLine($"Receipt: {receipts.GetReceiptPath(request)}");
 Console.WriteLine($"Reloaded equal: {receipts.TryLoad(request) == receipt}");
 
-// 4. A Gateway release manifest over a small artifacts folder.
+// 3. A Gateway release manifest over a small artifacts folder.
 void Artifact(string relativePath, string content)
 {
     var path = Path.Combine(root, "artifacts/gateway", relativePath);

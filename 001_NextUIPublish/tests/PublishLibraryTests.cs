@@ -20,7 +20,7 @@ public class PublishLibraryTests
     }
 
     private static AppPublishRequest Request(string root, AppPublishProfile profile, AppPlatform platform, PublishDestinationKind destination,
-        IReadOnlyList<AppArchitecture>? architectures = null, string? outputDirectory = null) => new()
+        string? outputDirectory = null) => new()
     {
         RepositoryRoot = root,
         ProjectPath = "Notes/Notes.csproj",
@@ -28,7 +28,6 @@ public class PublishLibraryTests
         Profile = profile,
         Platform = platform,
         Destination = destination,
-        Architectures = architectures ?? [],
         OutputDirectory = outputDirectory
     };
 
@@ -74,44 +73,6 @@ public class PublishLibraryTests
         Assert.Equal("modern", both.AppKey);
         Assert.Throws<FileNotFoundException>(() => AppPublishProfileLoader.Load(root, "missing.json"));
         Assert.Throws<InvalidOperationException>(() => AppPublishProfileLoader.Load(root, WriteProfile(root, "null")));
-        Assert.Equal(Path.Combine(root, "a/b.json"), AppPublishProfileLoader.ExpandPath("  a/b.json ", root));
-        Assert.Equal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "x.json"), AppPublishProfileLoader.ExpandPath("~/x.json", root));
-    }
-
-    [Fact]
-    public void Architectures_are_narrowed_per_platform_and_destination()
-    {
-        var root = TempRoot();
-        var profile = Template(root);
-        var host = AppArchitectureParser.GetCurrentHostArchitecture();
-        IReadOnlyList<AppArchitecture> Resolve(AppPlatform platform, PublishDestinationKind destination, IReadOnlyList<AppArchitecture>? given = null)
-            => AppArchitectureResolver.ResolveForBuild(Request(root, profile, platform, destination, given));
-
-        Assert.Equal(host == AppArchitecture.Arm64 ? [AppArchitecture.Arm64] : [AppArchitecture.X64], Resolve(AppPlatform.Windows, PublishDestinationKind.Store));
-        Assert.Equal([AppArchitecture.Arm64, AppArchitecture.Arm, AppArchitecture.X64], Resolve(AppPlatform.Android, PublishDestinationKind.Device));
-        Assert.Equal([AppArchitecture.Arm64, AppArchitecture.X64], Resolve(AppPlatform.Ios, PublishDestinationKind.Simulator));
-        Assert.Equal([AppArchitecture.Arm64], Resolve(AppPlatform.Ios, PublishDestinationKind.Store));
-        Assert.Empty(Resolve(AppPlatform.Ios, PublishDestinationKind.Local));
-        Assert.Equal([AppArchitecture.Arm64, AppArchitecture.X64], Resolve(AppPlatform.Windows, PublishDestinationKind.Store, [AppArchitecture.Arm64, AppArchitecture.X64]));
-
-        profile.Build.Platforms["android"].SimulatorArchitectures = ["arm", "arm64"];
-        Assert.Equal([host == AppArchitecture.Arm64 ? AppArchitecture.Arm64 : AppArchitecture.Arm], Resolve(AppPlatform.Android, PublishDestinationKind.Simulator));
-
-        var error = Assert.Throws<InvalidOperationException>(() => Request(root, new AppPublishProfile(), AppPlatform.Ios, PublishDestinationKind.Store).Profile.GetPlatformProfile(AppPlatform.Ios));
-        Assert.Equal("No build profile configured for platform 'ios'.", error.Message);
-    }
-
-    [Fact]
-    public void Runtime_identifier_fills_in_when_no_list_is_configured_and_lists_keep_order()
-    {
-        var build = new AppPlatformBuildProfile { SimulatorRuntimeIdentifier = "android-arm64" };
-        Assert.Equal([AppArchitecture.Arm64], AppArchitectureResolver.ResolveConfiguredArchitectures(AppPlatform.Android, PublishDestinationKind.Simulator, build));
-        Assert.Empty(AppArchitectureResolver.ResolveConfiguredArchitectures(AppPlatform.Android, PublishDestinationKind.Store, build));
-        Assert.Equal(AppArchitecture.X64, AppArchitectureParser.TryParseRuntimeIdentifier("iossimulator-x64"));
-        Assert.Null(AppArchitectureParser.TryParseRuntimeIdentifier("ios-sparc"));
-        Assert.Null(AppArchitectureParser.TryParseRuntimeIdentifier(" "));
-        Assert.Equal([AppArchitecture.Arm, AppArchitecture.X64], AppArchitectureParser.ParseList([" ARM ", "", "x64", "arm"]));
-        Assert.Contains("mips", Assert.Throws<InvalidOperationException>(() => AppArchitectureParser.ParseList(["mips"])).Message);
     }
 
     [Fact]

@@ -558,7 +558,7 @@ namespace TELLETRA
                 if (!t.center)
                     t.location.X -= t.text.Length / 4;
             }
-            layoutChanged = true;
+            layoutChanged=true;
             DrawTrack();
         }
 
@@ -1615,7 +1615,7 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
                                 if (++MouseTrack.state == 2) {
 
                                     MouseTrack.state = 0;
-                                    layoutChanged = true;
+                                    layoutChanged=true;
 
                                     switch (MouseTrack.tracktype) {
                                         case TrackType.LEFT:

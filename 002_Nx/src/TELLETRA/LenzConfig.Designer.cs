@@ -24,8 +24,6 @@ namespace TELLETRA
             portCombo = new ComboBox();
             ipLabel = new Label();
             ipBox = new TextBox();
-            tcpPortLabel = new Label();
-            tcpPortBox = new TextBox();
             okButton = new Button();
             cancelButton = new Button();
             SuspendLayout();
@@ -75,27 +73,13 @@ namespace TELLETRA
             ipBox.Size = new Size(180, 23);
             ipBox.TabIndex = 2;
             // 
-            // tcpPortLabel
-            // 
-            tcpPortLabel.AutoSize = true;
-            tcpPortLabel.Location = new Point(22, 109);
-            tcpPortLabel.Name = "tcpPortLabel";
-            tcpPortLabel.Text = "TCP port";
-            // 
-            // tcpPortBox
-            // 
-            tcpPortBox.Location = new Point(133, 106);
-            tcpPortBox.Name = "tcpPortBox";
-            tcpPortBox.Size = new Size(180, 23);
-            tcpPortBox.TabIndex = 3;
-            // 
             // okButton
             // 
             okButton.DialogResult = DialogResult.OK;
-            okButton.Location = new Point(60, 145);
+            okButton.Location = new Point(60, 116);
             okButton.Name = "okButton";
             okButton.Size = new Size(75, 23);
-            okButton.TabIndex = 4;
+            okButton.TabIndex = 3;
             okButton.Text = "OK";
             okButton.UseVisualStyleBackColor = true;
             okButton.Click += okButton_Click;
@@ -103,10 +87,10 @@ namespace TELLETRA
             // cancelButton
             // 
             cancelButton.DialogResult = DialogResult.Cancel;
-            cancelButton.Location = new Point(190, 145);
+            cancelButton.Location = new Point(190, 116);
             cancelButton.Name = "cancelButton";
             cancelButton.Size = new Size(75, 23);
-            cancelButton.TabIndex = 5;
+            cancelButton.TabIndex = 4;
             cancelButton.Text = "Cancel";
             cancelButton.UseVisualStyleBackColor = true;
             cancelButton.Click += cancelButton_Click;
@@ -117,15 +101,13 @@ namespace TELLETRA
             CancelButton = cancelButton;
             AutoScaleDimensions = new SizeF(7F, 15F);
             AutoScaleMode = AutoScaleMode.Font;
-            ClientSize = new Size(335, 185);
+            ClientSize = new Size(335, 156);
             Controls.Add(interfaceLabel);
             Controls.Add(interfaceCombo);
             Controls.Add(portLabel);
             Controls.Add(portCombo);
             Controls.Add(ipLabel);
             Controls.Add(ipBox);
-            Controls.Add(tcpPortLabel);
-            Controls.Add(tcpPortBox);
             Controls.Add(okButton);
             Controls.Add(cancelButton);
             MaximizeBox = false;
@@ -142,8 +124,6 @@ namespace TELLETRA
         private ComboBox portCombo;
         private Label ipLabel;
         private TextBox ipBox;
-        private Label tcpPortLabel;
-        private TextBox tcpPortBox;
         private Button okButton;
         private Button cancelButton;
     }

@@ -24,19 +24,11 @@ namespace TELLETRA
             portCombo.Items.AddRange(SerialPort.GetPortNames());
             portCombo.Text = Form1.LenzComPort;
             ipBox.Text = Form1.LenzIPadr;
-            tcpPortBox.Text = DefaultTcpPort.ToString();
         }
 
         private void okButton_Click(object sender, EventArgs e)
         {
-            int tcpPort;
-            if (!int.TryParse(tcpPortBox.Text, out tcpPort) || tcpPort < 1 || tcpPort > 65535)
-            {
-                DialogResult = DialogResult.None;
-                Form1.frm1?.Log("Bad TCP port: " + tcpPortBox.Text);
-                return;
-            }
-            Apply(interfaceCombo.SelectedIndex, portCombo.Text.Trim(), ipBox.Text.Trim(), tcpPort);
+            Apply(interfaceCombo.SelectedIndex, portCombo.Text.Trim(), ipBox.Text.Trim());
             Close();
         }
 
@@ -44,7 +36,7 @@ namespace TELLETRA
         /// Stops the running link, stores the choice and opens the new link. On failure the error is
         /// logged and the previous interface is kept.
         /// </summary>
-        public static bool Apply(int lenzInterface, string comPort, string ipAddress, int tcpPort)
+        public static bool Apply(int lenzInterface, string comPort, string ipAddress)
         {
             int previous = Form1.LenzInterface;
             StopLink();
@@ -56,13 +48,13 @@ namespace TELLETRA
                 if (lenzInterface == 2)
                 {
                     Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                    s.Connect(ipAddress, tcpPort);
+                    s.Connect(ipAddress, DefaultTcpPort);
                     Form1.socket = s;
                     Form1.LenzShutdown = false;
                     Form1.Lenzinputtask = new Thread(Form1.Lenzinputtaskloop);
                     Form1.Lenzinputtask.Name = "Input Task";
                     Form1.Lenzinputtask.Start();
-                    Form1.frm1?.Log("Lenz Ethernet connected to " + ipAddress + ":" + tcpPort + ".");
+                    Form1.frm1?.Log("Lenz Ethernet connected to " + ipAddress + ":" + DefaultTcpPort + ".");
                 }
                 else
                 {

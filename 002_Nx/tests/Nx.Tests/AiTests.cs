@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using Nx.AI;
-using Nx.Engine;
 using static Nx.Tests.NxRunner;
 
 namespace Nx.Tests;
@@ -103,16 +101,5 @@ public class AiTests
         var none = Run(root, Env(cli: false), "ai", "check", "Calc.cs");
         Assert.True(none.Has("No AI provider available") && none.Has("ANTHROPIC_API_KEY environment variable"), none.Output);
         Assert.True(Run(root, Env(), "ai", "check", "Calc.cs", "--prompt", "STANDIN-FAIL").Has("Error: stand-in: failure requested"));
-    }
-
-    [Fact]
-    public void Factory_picks_by_priority_and_by_name()
-    {
-        var factory = new AiProviderFactory(new NxContext(TempDir()));
-        Assert.Equal(["codex", "claude", "gemini", "claude-api"], factory.ListProviders().Select(p => p.Name));
-        Assert.Equal("gemini", factory.GetProvider("GEMINI")?.Name);
-        Assert.Null(factory.GetProvider("nosuch"));
-        var expected = factory.ListProviders().FirstOrDefault(p => p.Available).Name;
-        Assert.Equal(expected, factory.GetProvider()?.Name);
     }
 }

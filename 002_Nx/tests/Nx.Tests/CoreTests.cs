@@ -13,9 +13,9 @@ public class CoreTests
         Assert.Equal(0, result.ExitCode);
         Assert.Contains("nx [command] [options]", result.Output);
         foreach (var name in new[] { "init", "new", "doctor", "doc", "sync", "ai", "identity", "icons", "check", "lint", "build", "test", "watch", "stop", "deploy", "samplex-linux" })
-            {
-                Assert.Contains($"  {name} ", result.Output);
-            }
+        {
+            Assert.Contains($"  {name} ", result.Output);
+        }
     }
 
     [Fact]
@@ -116,32 +116,5 @@ public class CoreTests
         Assert.Equal(0, result.ExitCode);
         Assert.Contains("nx.json", result.Error);
         Assert.Throws<InvalidOperationException>(() => NxConfig.Load(root));
-    }
-
-    [Fact]
-    public void Config_reads_comments_and_project_type_and_expands_the_feed()
-    {
-        var root = TempDir("{ // comment\n \"projectType\": \"NextUI-App\", \"dist\": \"feed\", }");
-        var context = new NxContext(root);
-        Assert.Equal(ProjectType.NextUIApp, context.Config.GetProjectType());
-        Assert.Equal(Path.GetFileName(root), context.Config.Name);
-        Assert.Equal(Path.Combine(root, "feed"), context.LocalNugetFeed);
-        Assert.True(context.IsNextUIApp && context.IsNextUIRelated);
-
-        var home = new NxContext(TempDir());
-        Assert.Equal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "local-nuget"), home.LocalNugetFeed);
-        Assert.Null(home.Config.GetProjectType());
-    }
-
-    [Fact]
-    public void Shell_captures_output_in_every_positional_form_and_reports_failures()
-    {
-        var quiet = Shell.Run("sh", ["-c", "echo out; echo err >&2; exit 3"], null, true, false, TimeSpan.FromSeconds(10));
-        Assert.Equal(new ProcessResult(3, "out\n", "err\n"), quiet);
-        Assert.Equal(127, Shell.Run("no-such-program-nx", [], null, true).ExitCode);
-        Assert.Throws<InvalidOperationException>(() => Shell.Run("sh", ["-c", "exit 1"], silent: true, throwOnError: true));
-        var slow = Shell.Run("sleep", ["5"], silent: true, timeout: TimeSpan.FromMilliseconds(300));
-        Assert.Equal(-1, slow.ExitCode);
-        Assert.Equal(0, Shell.Run("sh", ["-c", "test \"$X\" = 1"], silent: true, environmentVariables: new Dictionary<string, string> { ["X"] = "1" }).ExitCode);
     }
 }

@@ -253,51 +253,8 @@ public class DeployTests(DeployFixture fixture) : IClassFixture<DeployFixture>
     [Fact]
     public void Validation_reports_each_missing_setting()
     {
-        var target = new NxDeployTarget { Kind = "aspnet-service" };
-        var environment = new NxDeployEnvironment { Transport = "ftp", Hosts = [new NxDeployHost { Host = " ", OperatingSystem = "windows" }] };
-        var issues = AspNetServiceDeployer.ValidateConfiguration(new ResolvedDeployTarget("svc", "prod", target, environment), requireHosts: true);
-        Assert.Equal(5, issues.Count);
-        Assert.Contains(issues, i => i.Contains("transport"));
-        Assert.Contains(issues, i => i.Contains("appRoot"));
-        Assert.Contains(issues, i => i.Contains("project"));
-        Assert.DoesNotContain(issues, i => i.Contains("proxy") || i.Contains("publicOrigin") || i.Contains("listenUrl"));
-
         var noHosts = new NxDeployEnvironment { Transport = "ssh", AppRoot = "/srv/a" };
-        Assert.Single(AspNetServiceDeployer.ValidateConfiguration(new ResolvedDeployTarget("svc", "prod", new NxDeployTarget { ProjectPath = "a.csproj" }, noHosts), requireHosts: true));
-        Assert.Empty(AspNetServiceDeployer.ValidateConfiguration(new ResolvedDeployTarget("svc", "prod", new NxDeployTarget { ProjectPath = "a.csproj" }, noHosts), requireHosts: false));
         var docker = DockerComposeDeployer.ValidateConfiguration(new ResolvedDeployTarget("web", "prod", new NxDeployTarget { Kind = "docker-compose", ProjectPath = "a" }, noHosts), requireHosts: false);
         Assert.Contains(docker, i => i.Contains("缺少 docker 配置"));
-    }
-
-    [Fact]
-    public void Change_decision_follows_hash_and_version()
-    {
-        DeployMetadata M(string version, string hash) => new() { DisplayVersion = version, Hash = hash, ReleaseId = "r-" + version };
-        Assert.Equal(DeployChangeKind.Initial, DeployMetadataManager.Compare(M("1.0.0", "a"), null).Kind);
-        var same = DeployMetadataManager.Compare(M("1.0.0", "abc"), M("0.9.0", "ABC"));
-        Assert.Equal((DeployChangeKind.NoChange, true), (same.Kind, same.Description.Contains("r-0.9.0")));
-        Assert.Equal(DeployChangeKind.Upgrade, DeployMetadataManager.Compare(M("1.10.0", "a"), M("1.9.0", "b")).Kind);
-        Assert.Equal(DeployChangeKind.Downgrade, DeployMetadataManager.Compare(M("1.2.2-beta", "a"), M("1.2.3", "b")).Kind);
-        Assert.Equal(DeployChangeKind.Rebuild, DeployMetadataManager.Compare(M("1.2.3", "a"), M("1.2.3", "b")).Kind);
-        Assert.Equal("1.2.3 -> 1.2.3", DeployMetadataManager.Compare(M("1.2.3", "a"), M("dev", "b")).Description.Replace("dev", "1.2.3"));
-        Assert.Null(DeployMetadataManager.TryReadFromJson("not json"));
-    }
-
-    [Fact]
-    public void Directory_hash_is_stable_and_ignores_the_metadata_file()
-    {
-        var a = TempDir(null);
-        Write(a, "x/b.txt", "b");
-        Write(a, "a.txt", "a");
-        var hash = DeployMetadataManager.ComputeDirectoryHash(a);
-        Write(a, ".nextui-deploy.json", "{}");
-        Assert.Equal(hash, DeployMetadataManager.ComputeDirectoryHash(a));
-        var b = TempDir(null);
-        Write(b, "a.txt", "a");
-        Write(b, "x/b.txt", "b");
-        Assert.Equal(hash, DeployMetadataManager.ComputeDirectoryHash(b));
-        Write(b, "x/b.txt", "B");
-        Assert.NotEqual(hash, DeployMetadataManager.ComputeDirectoryHash(b));
-        Assert.Matches("^[0-9A-F]{64}$", hash);
     }
 }

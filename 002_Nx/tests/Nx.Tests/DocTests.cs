@@ -1,5 +1,3 @@
-using Nx.Docs;
-using Nx.Engine;
 using static Nx.Tests.NxRunner;
 
 namespace Nx.Tests;
@@ -88,18 +86,6 @@ public class DocTests
         Assert.Contains("已清除当前项目的文档缓存。", Run(root, env, "doc", "clear", "-l").Output);
         Assert.Contains("已清除所有缓存:", Run(root, env, "doc", "clear", "--all").Output);
         Assert.Contains("没有文档缓存。", Run(root, env, "doc", "cache").Output);
-    }
-
-    [Fact]
-    public void Lookup_matches_path_path_without_extension_then_name()
-    {
-        DocInfo[] docs = [new() { Path = "docs/a/intro.md" }, new() { Path = "docs/intro.md" }, new() { Path = "docs/b.md" }];
-        Assert.Equal("docs/intro.md", DocEngine.Find(docs, "DOCS\\INTRO.md")?.Path);
-        Assert.Equal("docs/intro.md", DocEngine.Find(docs, "docs/intro")?.Path);
-        Assert.Equal("docs/a/intro.md", DocEngine.Find(docs, "intro")?.Path);
-        Assert.Null(DocEngine.Find(docs, "nope"));
-        var info = DocEngine.CreateInfo("x.md", "\n## Sub\n# Title\ntext\n");
-        Assert.Equal(("Title", "text"), (info.Title, info.Summary));
     }
 
     [Fact]

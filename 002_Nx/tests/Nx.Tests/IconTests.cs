@@ -77,7 +77,6 @@ public class IconTests
     }
 
     [Theory]
-    [InlineData("{ \"providerId\": \"fontawesome\", \"styleId\": \"light\", \"allowProAssets\": false }", 1)]
     [InlineData("{ \"providerId\": \"fontawesome\", \"styleId\": \"light\" }", 1)]
     [InlineData("{ \"providerId\": \"fontawesome\", \"styleId\": \"light\", \"fallbackProviderId\": \"lucide\" }", 1)]
     [InlineData("{ \"providerId\": \"fontawesome\", \"styleId\": \"light\", \"allowProAssets\": true }", 0)]

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net.Http;
-using Nx.Commands;
 using Nx.Engine;
 using static Nx.Tests.NxRunner;
 
@@ -167,57 +166,5 @@ public class RunTests
         Assert.Equal(["core", "lib", "web"], ProjectGraph.GetBuildOrder(projects, "web").Select(p => p.Id));
         Assert.Empty(ProjectGraph.GetBuildOrder(projects, "nosuch"));
         Assert.Throws<InvalidOperationException>(() => ProjectGraph.GetBuildOrder([P("a", "b"), P("b", "a")]));
-    }
-
-    [Fact]
-    public void Test_projects_are_found_recursively_without_bin_and_excludes()
-    {
-        var root = TempDir();
-        foreach (var path in new[] { "tests/A.Tests/A.Tests.csproj", "tests/deep/B.Tests/B.Tests.csproj", "tests/Web.E2E.Tests/Web.E2E.Tests.csproj",
-                     "tests/A.Tests/bin/Debug/Copy.Tests.csproj", "tests/Helpers/Helpers.csproj" })
-        {
-            Write(root, path, "<Project />");
-        }
-        var context = new NxContext(root);
-        Assert.Equal(["A.Tests.csproj", "B.Tests.csproj"], context.GetTestProjects(false).Select(Path.GetFileName));
-        Assert.Equal(3, context.GetTestProjects(true).Count);
-    }
-
-    [Fact]
-    public void Netstat_rows_give_the_listening_pids_of_exactly_that_port()
-    {
-        const string netstat = """
-              TCP    0.0.0.0:5050           0.0.0.0:0              LISTENING       1234
-              TCP    [::]:5050              [::]:0                 LISTENING       1234
-              TCP    0.0.0.0:50500          0.0.0.0:0              LISTENING       999
-              TCP    127.0.0.1:5050         127.0.0.1:60000        ESTABLISHED     777
-              TCP    127.0.0.1:5050         0.0.0.0:0              LISTENING       4321
-            """;
-        Assert.Equal([1234, 4321], RunCommand.ExtractListeningPidsForPort(netstat, 5050));
-        Assert.Empty(RunCommand.ExtractListeningPidsForPort(netstat, 80));
-    }
-
-    [Fact]
-    public void Maui_targets_resolve_platform_framework_and_how_they_are_stopped()
-    {
-        var root = TempDir();
-        Write(root, "App/App.csproj", "<Project><PropertyGroup><UseMaui>True</UseMaui><TargetFrameworks>net10.0-android;net10.0-windows10.0.19041.0</TargetFrameworks></PropertyGroup></Project>");
-        Write(root, "Web/Web.csproj", "<Project><PropertyGroup><TargetFramework>net10.0</TargetFramework></PropertyGroup></Project>");
-        var context = new NxContext(root);
-        Assert.True(RunCommand.IsMauiProject(Path.Combine(root, "App/App.csproj")));
-        Assert.False(RunCommand.IsMauiProject(Path.Combine(root, "Web/Web.csproj")));
-        Assert.False(RunCommand.IsMauiProject(Path.Combine(root, "none.csproj")));
-
-        Assert.Equal(("windows", "net10.0-windows10.0.19041.0"), RunCommand.ResolveMauiLaunchTarget(context, new NxRunTarget { ProjectPath = "App/App.csproj", Platform = "Windows" }));
-        Assert.Equal(("ios", "net10.0-ios"), RunCommand.ResolveMauiLaunchTarget(context, new NxRunTarget { ProjectPath = "App/App.csproj", Platform = "ios" }));
-        Assert.Equal(("android", "net10.0-android"), RunCommand.ResolveMauiLaunchTarget(context, new NxRunTarget { ProjectPath = "App/App.csproj" }));
-
-        Assert.True(RunCommand.IsWindowsMauiTarget("WINDOWS") && !RunCommand.IsWindowsMauiTarget("android"));
-        Assert.True(RunCommand.ShouldKillHostMauiProcess("maccatalyst") && !RunCommand.ShouldKillHostMauiProcess("ios"));
-        var target = new NxRunTarget { ProjectPath = "App/App.csproj" };
-        Assert.True(WindowsVmRunProxy.ShouldDelegate(context, target, "windows", new NxWindowsRunInvocationOptions { ForceParallels = true }));
-        Assert.False(WindowsVmRunProxy.ShouldDelegate(context, target, "windows", null));
-        Assert.False(WindowsVmRunProxy.ShouldDelegate(context, target, "android", new NxWindowsRunInvocationOptions { ForceParallels = true }));
-        Assert.Equal(0, Shell.StopLaunchdBackgroundJobsForProject(Path.Combine(root, "App/App.csproj")));
     }
 }

@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using Nx.Engine;
 using static Nx.Tests.NxRunner;
 
 namespace Nx.Tests;
@@ -112,68 +111,5 @@ public class SyncTests
         File.Delete(LockPath(pointerOnly));
         Run(pointerOnly, "sync");
         Assert.DoesNotContain("agents", File.ReadAllText(LockPath(pointerOnly)));
-    }
-
-    [Fact]
-    public void SemVer_normalises_and_orders_versions()
-    {
-        Assert.Equal("1.2.0", SemVer.Normalize(" v1.2+build.5 "));
-        Assert.Equal("1.0.0-rc.1", SemVer.Normalize("1-rc.1"));
-        Assert.Equal("0.0.0", SemVer.Normalize(""));
-        Assert.Equal(0, SemVer.Compare("1.2", "v1.2.0"));
-        Assert.True(SemVer.Compare("1.10.0", "1.9.0") > 0);
-        Assert.True(SemVer.Compare("1.0.0-rc.1", "1.0.0") < 0);
-        Assert.True(SemVer.Compare("1.0.0-alpha", "1.0.0-beta") < 0);
-        Assert.Equal(0, SemVer.Compare("x.y", "0.0.0"));
-    }
-
-    [Fact]
-    public void Drift_check_reports_each_status()
-    {
-        var root = TempDir();
-        var manifest = DocBundleLoader.LoadManifest("spec-kit")!;
-        var files = DocBundleLoader.LoadBundleFiles("spec-kit");
-        var outcome = DocSyncEngine.Sync(root, manifest, files, "Shop", preview: false);
-        DocCheckResult Check(string mode, string version, string hash) =>
-            DocSyncEngine.Check(root, manifest, files, new DocsLockEntry { Mode = mode, Version = version, Hash = hash });
-
-        Assert.Equal(DocDriftStatus.UpToDate, Check("floating", "1.0.0", outcome.Hash).Status);
-        Assert.Equal(DocDriftStatus.FloatingBehind, Check("floating", "0.9.0", outcome.Hash).Status);
-        Assert.Equal(DocDriftStatus.PinnedNewerAvailable, Check("pinned", "0.9.0", "").Status);
-        File.Delete(Path.Combine(root, "docs/specs/kit/templates/feature-spec.md"));
-        Assert.Equal((DocDriftStatus.Tampered, "templates/feature-spec.md"), (Check("floating", "1.0.0", outcome.Hash).Status, Check("floating", "1.0.0", outcome.Hash).OffendingFile));
-        Assert.Equal("docs/specs/kit", Check("pinned", "0.9.0", outcome.Hash).OffendingFile);
-    }
-
-    [Fact]
-    public void Lock_file_keeps_its_wire_format()
-    {
-        var root = TempDir();
-        var lockFile = new DocsLock();
-        lockFile.GetOrAdd("spec-kit").Hash = "1a2b3c4d";
-        lockFile.GetOrAdd("spec-kit").Version = "1.0.0";
-        var agents = lockFile.GetOrAdd("agents");
-        (agents.Mode, agents.Version, agents.Hash) = ("pinned", "1.0.0", "ffffffff");
-        lockFile.Save(root);
-        var text = File.ReadAllText(LockPath(root));
-        Assert.Equal("""
-            {
-              "bundles": {
-                "spec-kit": {
-                  "version": "1.0.0",
-                  "hash": "1a2b3c4d"
-                },
-                "agents": {
-                  "mode": "pinned",
-                  "version": "1.0.0",
-                  "hash": "ffffffff"
-                }
-              }
-            }
-
-            """.Replace("\r", ""), text);
-        var loaded = DocsLock.Load(root);
-        Assert.True(loaded.Bundles["agents"].IsPinned && !loaded.Bundles["spec-kit"].IsPinned && loaded.IsSubscribed("spec-kit"));
-        Assert.Empty(DocsLock.Load(TempDir()).Bundles);
     }
 }

@@ -139,7 +139,7 @@ namespace TELLETRA.Tests
                 Form1 form = Open();
                 try
                 {
-                    Assert.True(LenzConfig.Apply(0, "/dev/ttyUSB91", "127.0.0.1", LenzConfig.DefaultTcpPort));
+                    Assert.True(LenzConfig.Apply(0, "/dev/ttyUSB91", "127.0.0.1"));
                     Assert.Equal(("/dev/ttyUSB91", 0), (Form1.LenzComPort, Form1.LenzInterface));
 
                     Form1.LenzTrackPower = 0;
@@ -169,22 +169,21 @@ namespace TELLETRA.Tests
         public void Lenz_bare_serial_and_ethernet_links_open_from_the_config()
         {
             var (socat, peerEnd) = Peer.PtyPair("/dev/ttyUSB92");
-            int port = 15550 + new Random().Next(2000);
             using (socat)
             using (var bare = new Peer("python3", Peer.Stub("lenz-peer.py") + " --bare --pty " + peerEnd))
-            using (var lan = new Peer("python3", Peer.Stub("lenz-peer.py") + " --tcp 127.0.0.1:" + port))
+            using (var lan = new Peer("python3", Peer.Stub("lenz-peer.py") + " --tcp 127.0.0.1:" + LenzConfig.DefaultTcpPort))
             {
                 Assert.True(bare.Saw("lenz-peer ready") && lan.Saw("lenz-peer listening"));
                 Form1 form = Open();
                 try
                 {
-                    Assert.True(LenzConfig.Apply(1, "/dev/ttyUSB92", "127.0.0.1", port));
+                    Assert.True(LenzConfig.Apply(1, "/dev/ttyUSB92", "127.0.0.1"));
                     Form1.LenzTrackPower = 0;
                     Call(form, "button1_Click", form, EventArgs.Empty);
                     Assert.True(bare.Saw("RX 21 81 a0 power on"));
                     Thread.Sleep(500);
 
-                    Assert.True(LenzConfig.Apply(2, "", "127.0.0.1", port));
+                    Assert.True(LenzConfig.Apply(2, "", "127.0.0.1"));
                     Assert.True(lan.Saw("client connected"));
                     Assert.False(Form1.LenzCom.IsOpen);
                     Form1.LenzTrackPower = 1;
@@ -192,7 +191,7 @@ namespace TELLETRA.Tests
                     Assert.True(lan.Saw("RX ff fe 21 80 a1 power off"));
                     Assert.True(Peer.Until(() => Form1.LenzTrackPower == 0));
 
-                    Assert.False(LenzConfig.Apply(2, "", "127.0.0.1", 1));
+                    Assert.False(LenzConfig.Apply(2, "", "127.0.0.2"));
                     Assert.Equal(2, Form1.LenzInterface);
                     Assert.Contains("Failed to open Lenz link", Field<TextBox>(form, "textBox1").Text);
                 }
@@ -229,13 +228,13 @@ namespace TELLETRA.Tests
         [Fact]
         public void Lenz_reply_split_across_two_reads_is_dropped_and_the_link_keeps_working()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
+            var listener = new TcpListener(IPAddress.Loopback, LenzConfig.DefaultTcpPort);
+            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             Form1 form = Open();
             try
             {
-                Assert.True(LenzConfig.Apply(2, "", "127.0.0.1", port));
+                Assert.True(LenzConfig.Apply(2, "", "127.0.0.1"));
                 using (Socket station = listener.AcceptSocket())
                 {
                     Form1.LenzTrackPower = -1;
