@@ -85,7 +85,6 @@ namespace TELLETRA
             }
             catch (Exception ex) when (ex is FormatException || ex is OverflowException || ex is IndexOutOfRangeException)
             {
-                DialogResult = DialogResult.None;
                 errorLabel.Text = "Bad number: " + ex.Message;
                 return;
             }

@@ -1,4 +1,3 @@
-using System.Xml.Linq;
 using Spectre.Console;
 using Nx.Engine;
 
