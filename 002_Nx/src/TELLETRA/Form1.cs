@@ -193,7 +193,7 @@ namespace TELLETRA
 
             starttime = System.Environment.TickCount;
 
-            layoutdata.trackdata.Clear();
+            lock (layoutdata.trackdata) layoutdata.trackdata.Clear();
 
             pictureBox1.Image = new Bitmap(pictureBox1.Width, pictureBox1.Height);
 
@@ -390,6 +390,7 @@ namespace TELLETRA
                 int state = (t.state == 3 ? 2 : t.state) * 32;
                 // NONE, and any type not listed below, draws the "none" frame.
                 Bitmap bmp = none.Clone(new Rectangle(state, 0, 32, 32), none.PixelFormat);
+                Bitmap noneFrame = bmp;
                 switch (t.tracktype) {
 
                     case TrackType.STRAIGHT:
@@ -511,6 +512,9 @@ namespace TELLETRA
                 }
 
                 g.DrawImage(bmp, t.location.X*dpiscale, t.location.Y*dpiscale);
+                bmp.Dispose();
+                if (noneFrame != bmp)
+                    noneFrame.Dispose();
             }
 
             // The font size scales with the cell, 11 pt at 32 px per cell.
@@ -526,9 +530,19 @@ namespace TELLETRA
                     g.DrawString(t.text, textfont, drawBrush, (float)t.location.X*dpiscale, t.location.Y*dpiscale-5);
             }
 
+            textfont.Dispose();
+            drawBrush.Dispose();
+            sf.Dispose();
+            g.Dispose();
+
             // The layout is drawn at 100% first and then resampled to the scale chosen in the
             // combo. For example, at scale 50 a 10 by 5 cell layout at 32 px becomes 160 by 80 px.
+            // The shown image is replaced on every redraw, so the old one and the full-size
+            // drawing are released here.
+            Image old = pictureBox1.Image;
             pictureBox1.Image = new Bitmap(b,m*dpiscale*layoutdata.scale/100,n*dpiscale*layoutdata.scale/100);
+            old?.Dispose();
+            b.Dispose();
             pictureBox1.Refresh();
         }
 
@@ -618,7 +632,7 @@ namespace TELLETRA
             // Write it back to the file.
             System.IO.File.WriteAllText(fileName, info);
 
-            layoutdata.trackdata.Clear();
+            lock (layoutdata.trackdata) layoutdata.trackdata.Clear();
             layoutdata.routedata.Clear();
             layoutdata.textdata.Clear();
             var serializer = new XmlSerializer(typeof(LayoutData));
@@ -683,7 +697,7 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
                     return;
                 }
             }
-            layoutdata.trackdata.Clear();
+            lock (layoutdata.trackdata) layoutdata.trackdata.Clear();
             layoutdata.routedata.Clear();
             layoutdata.textdata.Clear();
             DrawTrack();
@@ -927,7 +941,7 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
                 // Routes are checked before the tile is removed, so a route that used this tile as
                 // from or to is not pruned by this check.
                 CheckRoutesTable();
-                layoutdata.trackdata.Remove(MouseTrack);
+                lock (layoutdata.trackdata) layoutdata.trackdata.Remove(MouseTrack);
                 layoutChanged=true;
             }
             DrawTrack();
@@ -1599,7 +1613,7 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
                             if (tracktype != TrackType.NONE) {
                                 // A new tile starts at angle 0 and state 0, with the next free
                                 // block number.
-                                layoutdata.trackdata.Add(new TrackData(NextBlockNumber(), tracktype, MousePoint, 0, 0));
+                                lock (layoutdata.trackdata) layoutdata.trackdata.Add(new TrackData(NextBlockNumber(), tracktype, MousePoint, 0, 0));
                                 DrawTrack();
                                 layoutChanged=true;
                             }
@@ -1830,8 +1844,7 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
         private void showRoutesFromToolStripMenuItem_Click(object sender, EventArgs e) {
             if (MouseTrack != null && MouseTrack.tracktype == TrackType.BUTTON) {
                 foreach (RouteData r in layoutdata.routedata) {
-                    from = MouseTrack.blocknumber;
-                    if (from == r.from) {
+                    if (MouseTrack.blocknumber == r.from) {
                         SetNXRoute(r);
                         Thread.Sleep(2000);
                         ClearNXRoute(r);
@@ -1939,7 +1952,7 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
                 for( int i = j-1; i >= 0; i-- ) {
                     TrackData tr1 = layoutdata.trackdata[i];
                     if( tr.location == tr1.location ) {
-                        layoutdata.trackdata.Remove(tr);
+                        lock (layoutdata.trackdata) layoutdata.trackdata.Remove(tr);
                         nd++;
                         break;
                     }
@@ -1998,13 +2011,6 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
                         t.location = new Point(t.location.X + x, t.location.Y + y);
                 }
             }
-            // The selection rectangle moves with the tiles, so repeated key presses keep moving
-            // the same group.
-            MoveTopLeft.X = MoveTopLeft.X + x;
-            MoveTopLeft.Y = MoveTopLeft.Y + y;
-            MoveBottomRight.X = MoveBottomRight.X + x;
-            MoveBottomRight.Y = MoveBottomRight.Y + y;
-
             foreach (TextData t in layoutdata.textdata) {
                 if( t.location.X >= MoveTopLeft.X &&
                     t.location.Y >= MoveTopLeft.Y && 
@@ -2013,6 +2019,13 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
                         t.location = new Point(t.location.X + x, t.location.Y + y);
                 }
             }
+            // The selection rectangle moves with the tiles and texts, so repeated key presses
+            // keep moving the same group.
+            MoveTopLeft.X = MoveTopLeft.X + x;
+            MoveTopLeft.Y = MoveTopLeft.Y + y;
+            MoveBottomRight.X = MoveBottomRight.X + x;
+            MoveBottomRight.Y = MoveBottomRight.Y + y;
+
             DrawTrack();
             Log("Move Top, Left " + MoveTopLeft.X + ", " + MoveTopLeft.Y + " Bottom, Right " + MoveBottomRight.X + ", " + MoveBottomRight.Y );
             layoutChanged=true;
@@ -2034,16 +2047,17 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
             bool permOccupied = false;
 
             // The CBUS track circuit rule is the same as RsTrackCircuitChange, keyed by the Point
-            // node and event pair instead of an int.
+            // node and event pair instead of an int. The input threads walk trackdata under its
+            // lock, and the UI thread takes it to add or remove tiles.
             if (occupied) {         /* look for main occupation */
-                foreach (TrackData t in layoutdata.trackdata) {
+                lock (layoutdata.trackdata) foreach (TrackData t in layoutdata.trackdata) {
                     if (t.trackcircuit == tc && (t.state & 1) != 0) {
                         permOccupied = true;
                         break;
                     }
                 }
                 if (permOccupied) {
-                    foreach (TrackData t in layoutdata.trackdata) {
+                    lock (layoutdata.trackdata) foreach (TrackData t in layoutdata.trackdata) {
                         if (t.trackcircuit == tc && (t.state & 1) != 0) {
                             change = true;
                             t.state |= 2;
@@ -2052,7 +2066,7 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
                 }
             }
             if (permOccupied == false || occupied == false) {
-                foreach (TrackData t in layoutdata.trackdata) {
+                lock (layoutdata.trackdata) foreach (TrackData t in layoutdata.trackdata) {
                     if (t.trackcircuit == tc) {
                         change = true;
                         if (occupied) {
@@ -2145,14 +2159,14 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
             // If any tile on this circuit is part of a set route (bit 0), only those route tiles
             // are marked occupied. This leaves the other tiles that share the circuit clear.
             if (occupied) {         /* look for main occupation */
-                foreach (TrackData t in layoutdata.trackdata) {
+                lock (layoutdata.trackdata) foreach (TrackData t in layoutdata.trackdata) {
                     if (t.rstrackcircuit == tc && (t.state & 1) != 0) {
                         permOccupied = true;
                         break;
                     }
                 }
                 if (permOccupied) {
-                    foreach (TrackData t in layoutdata.trackdata) {
+                    lock (layoutdata.trackdata) foreach (TrackData t in layoutdata.trackdata) {
                         if (t.rstrackcircuit == tc && (t.state & 1) != 0) {
                             change = true;
                             t.state |= 2;
@@ -2163,7 +2177,7 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
             // This branch covers a clear report, or an occupied circuit with no route tile. Every
             // tile on the circuit then takes the reported value.
             if (permOccupied == false || occupied == false) {
-                foreach (TrackData t in layoutdata.trackdata) {
+                lock (layoutdata.trackdata) foreach (TrackData t in layoutdata.trackdata) {
                     if (t.rstrackcircuit == tc) {
                         change = true;
                         if( occupied ) {
@@ -2561,7 +2575,7 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
                             // Track power has returned, so every stored point position is set to
                             // UNKNOWN. Operate then sends the next command even when the point
                             // looks already set.
-                            foreach (TrackData t in layoutdata.trackdata) {
+                            lock (layoutdata.trackdata) foreach (TrackData t in layoutdata.trackdata) {
                                 if( t != null )
                                     t.pointdata = Direction.UNKNOWN;
                             }
@@ -2587,7 +2601,7 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
                                 LenzTrackPower = 1;
                                 // A status of OK also resets stored point positions, so points are
                                 // sent again after a restart.
-                                foreach (TrackData t in layoutdata.trackdata) {
+                                lock (layoutdata.trackdata) foreach (TrackData t in layoutdata.trackdata) {
                                     t.pointdata = Direction.UNKNOWN;
                                 }
                                 DrawTrackFlag = true;
@@ -2616,7 +2630,7 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
 
                             LenzLog("Lenz 0x62 status msg " + operation );
                             LenzOK = true;
-                            foreach (TrackData t in layoutdata.trackdata) {
+                            lock (layoutdata.trackdata) foreach (TrackData t in layoutdata.trackdata) {
                                 if( t != null )
                                     t.pointdata = Direction.UNKNOWN;
                             }

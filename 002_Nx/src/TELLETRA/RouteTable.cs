@@ -51,7 +51,7 @@ namespace TELLETRA
 
         private void saveBtn_Click(object sender, EventArgs e)
         {
-            Form1.layoutdata.routedata.Clear();
+            List<Form1.RouteData> routes = [];
             List<int> numbers;
             List<int> numbers2;
             List<int> numbers3;
@@ -61,59 +61,70 @@ namespace TELLETRA
             int to;
             string s;
 
-            // Count - 1 skips the grid's trailing blank row for new entries.
-            for (int i = 0; i < dataGridView1.Rows.Count - 1; i++)
+            // Every row is parsed before the routes change, so a bad number (such as a trailing comma)
+            // leaves the saved routes as they were and the form open.
+            try
             {
-                numbers = [];
-                numbers2 = [];
-                numbers3 = [];
-                numbers4 = [];
-                numbers5 = [];
-
-                // An empty From or To cell becomes 0, because Convert.ToInt32 turns null into 0.
-                from = Convert.ToInt32(dataGridView1.Rows[i].Cells["from"].Value);
-                to = Convert.ToInt32(dataGridView1.Rows[i].Cells["to"].Value);
-
-                s = (string)dataGridView1.Rows[i].Cells["normal"].Value;
-                // An empty or null cell gives an empty list.
-                if ((s != "") && (s != null))
+                // Count - 1 skips the grid's trailing blank row for new entries.
+                for (int i = 0; i < dataGridView1.Rows.Count - 1; i++)
                 {
-                    foreach (string j in s.Split(','))
-                        numbers.Add(Convert.ToInt32(j));
-                }
+                    numbers = [];
+                    numbers2 = [];
+                    numbers3 = [];
+                    numbers4 = [];
+                    numbers5 = [];
 
-                s = (string)dataGridView1.Rows[i].Cells["reverse"].Value;
-                if ((s != "") && (s != null))
-                {
-                    foreach (string j in s.Split(','))
-                        numbers2.Add(Convert.ToInt32(j));
-                }
+                    // An empty From or To cell becomes 0, because Convert.ToInt32 turns null into 0.
+                    from = Convert.ToInt32(dataGridView1.Rows[i].Cells["from"].Value);
+                    to = Convert.ToInt32(dataGridView1.Rows[i].Cells["to"].Value);
 
-                s = (string)dataGridView1.Rows[i].Cells["left3way"].Value;
-                if ((s != "") && (s != null))
-                {
-                    foreach (string j in s.Split(','))
-                        numbers3.Add(Convert.ToInt32(j));
-                }
+                    s = (string)dataGridView1.Rows[i].Cells["normal"].Value;
+                    // An empty or null cell gives an empty list.
+                    if ((s != "") && (s != null))
+                    {
+                        foreach (string j in s.Split(','))
+                            numbers.Add(Convert.ToInt32(j));
+                    }
 
-                s = (string)dataGridView1.Rows[i].Cells["signal"].Value;
-                if ((s != "") && (s != null))
-                {
-                    foreach (string j in s.Split(','))
-                        numbers4.Add(Convert.ToInt32(j));
-                }
+                    s = (string)dataGridView1.Rows[i].Cells["reverse"].Value;
+                    if ((s != "") && (s != null))
+                    {
+                        foreach (string j in s.Split(','))
+                            numbers2.Add(Convert.ToInt32(j));
+                    }
 
-                s = (string)dataGridView1.Rows[i].Cells["blocks"].Value;
-                if ((s != "") && (s != null))
-                {
-                    foreach (string j in s.Split(','))
-                        numbers5.Add(Convert.ToInt32(j));
-                }
+                    s = (string)dataGridView1.Rows[i].Cells["left3way"].Value;
+                    if ((s != "") && (s != null))
+                    {
+                        foreach (string j in s.Split(','))
+                            numbers3.Add(Convert.ToInt32(j));
+                    }
 
-                // The lists go in the order the constructor takes them: normal, reversed, 3-way
-                // left, signals, blocks.
-                Form1.layoutdata.routedata.Add(new Form1.RouteData(from, to, numbers, numbers2, numbers3, numbers4, numbers5));
+                    s = (string)dataGridView1.Rows[i].Cells["signal"].Value;
+                    if ((s != "") && (s != null))
+                    {
+                        foreach (string j in s.Split(','))
+                            numbers4.Add(Convert.ToInt32(j));
+                    }
+
+                    s = (string)dataGridView1.Rows[i].Cells["blocks"].Value;
+                    if ((s != "") && (s != null))
+                    {
+                        foreach (string j in s.Split(','))
+                            numbers5.Add(Convert.ToInt32(j));
+                    }
+
+                    // The lists go in the order the constructor takes them: normal, reversed, 3-way
+                    // left, signals, blocks.
+                    routes.Add(new Form1.RouteData(from, to, numbers, numbers2, numbers3, numbers4, numbers5));
+                }
             }
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
+            {
+                return;
+            }
+            Form1.layoutdata.routedata.Clear();
+            Form1.layoutdata.routedata.AddRange(routes);
 
             Close();        // close the form
             Form1.layoutChanged = true;      // show we have made a change
@@ -130,8 +141,8 @@ namespace TELLETRA
         private void button1_Click(object sender, EventArgs e)
         {
             // Only the first selected row is removed, and only from the grid. The routes change
-            // when Save is pressed.
-            if (dataGridView1.Rows.GetRowCount(DataGridViewElementStates.Selected) > 0)
+            // when Save is pressed. The blank row for new entries can't be removed.
+            if (dataGridView1.SelectedRows.Count > 0 && !dataGridView1.SelectedRows[0]!.IsNewRow)
                 dataGridView1.Rows.RemoveAt(dataGridView1.SelectedRows[0]!.Index);
         }
     }

@@ -215,12 +215,21 @@ namespace TELLETRA
         /// <returns></returns>
         public int RLOC(int address)
         {
-            // Waits for any earlier RLOC to finish, because there is only one reply slot.
-            while (rloc_sent)
+            // Waits for any earlier RLOC to finish, because there is only one reply slot. The test
+            // and the set are one step under Lock, so two callers can't both pass. rloc_sent is set
+            // before sending, so a fast reply is not missed by the input loop.
+            while (true)
+            {
+                lock (Lock)
+                {
+                    if (!rloc_sent)
+                    {
+                        rloc_sent = true;
+                        break;
+                    }
+                }
                 Thread.Sleep(100);
-
-            // This is set before sending, so a fast reply is not missed by the input loop.
-            rloc_sent = true;
+            }
             lock (Lock)
             {
                 // Addresses above 100 are sent as long addresses with the top two bits set. For
@@ -238,9 +247,15 @@ namespace TELLETRA
                 rloc_reply = nextsession++;
                 rloc_sent = false;
             }
-            // Blocks until the input loop clears rloc_sent on a PLOC or ERR.
-            while (rloc_sent)
+            // Blocks until the input loop clears rloc_sent on a PLOC or ERR. With no answer within 2
+            // seconds (no command station, or the input loop has ended) it fails as an ERR does.
+            for (int wait = 0; rloc_sent && wait < 20; wait++)
                 Thread.Sleep(100);
+            if (rloc_sent)
+            {
+                rloc_reply = -1;
+                rloc_sent = false;
+            }
             return rloc_reply;
         }
 

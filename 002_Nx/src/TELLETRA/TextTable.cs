@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
@@ -41,37 +42,49 @@ namespace TELLETRA
 
         private void SaveBtn_Click(object sender, EventArgs e)
         {
-            Form1.layoutdata.textdata.Clear();
-            // Count-1 skips the grid's trailing new-row placeholder, which holds no label; with
-            // AllowUserToAddRows off this would drop the last real row.
-            for (int n = 0; n < dataGridView1.Rows.Count-1; n++)
+            List<Form1.TextData> labels = [];
+            // Every row is parsed before the labels change, so non-numeric text in X or Y leaves
+            // the saved labels as they were and the form open.
+            try
             {
-                string? center = dataGridView1.Rows[n].Cells["Center"].Value?.ToString();
-                bool istocenter = false;
-                // Only the exact string "1" centres the label; any other value, or an empty cell,
-                // means not centred.
-                if (center != null && center == "1")
+                // Count-1 skips the grid's trailing new-row placeholder, which holds no label; with
+                // AllowUserToAddRows off this would drop the last real row.
+                for (int n = 0; n < dataGridView1.Rows.Count-1; n++)
                 {
-                    istocenter = true;
+                    string? center = dataGridView1.Rows[n].Cells["Center"].Value?.ToString();
+                    bool istocenter = false;
+                    // Only the exact string "1" centres the label; any other value, or an empty cell,
+                    // means not centred.
+                    if (center != null && center == "1")
+                    {
+                        istocenter = true;
+                    }
+                    // Convert.ToInt32 turns an empty cell (null) into 0 but throws on non-numeric
+                    // text.
+                    int tempX = Convert.ToInt32(dataGridView1.Rows[n].Cells["X"].Value);
+                    int tempY = Convert.ToInt32(dataGridView1.Rows[n].Cells["Y"].Value);
+                    string? tempstr = dataGridView1.Rows[n].Cells["Text"].Value?.ToString();
+                    if (tempstr == null)
+                        tempstr = "";
+                    labels.Add(new Form1.TextData(tempstr, new Point(tempX,tempY), istocenter));
                 }
-                // Convert.ToInt32 turns an empty cell (null) into 0 but throws on non-numeric
-                // text, and by then textdata has already been cleared.
-                int tempX = Convert.ToInt32(dataGridView1.Rows[n].Cells["X"].Value);
-                int tempY = Convert.ToInt32(dataGridView1.Rows[n].Cells["Y"].Value);
-                string? tempstr = dataGridView1.Rows[n].Cells["Text"].Value?.ToString();
-                if (tempstr == null)
-                    tempstr = "";
-                Form1.layoutdata.textdata.Add(new Form1.TextData(tempstr, new Point(tempX,tempY), istocenter));
             }
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
+            {
+                return;
+            }
+            Form1.layoutdata.textdata.Clear();
+            Form1.layoutdata.textdata.AddRange(labels);
             Form1.layoutChanged = true;
             this.Close();
         }
 
         private void DeleteBtn_Click(object sender, EventArgs e)
         {
-            if (dataGridView1.Rows.GetRowCount(DataGridViewElementStates.Selected) > 0)
+            if (dataGridView1.SelectedRows.Count > 0 && !dataGridView1.SelectedRows[0].IsNewRow)
             {
-                // Only the first selected row is removed, even when several are selected.
+                // Only the first selected row is removed, even when several are selected. The
+                // new-row placeholder can't be removed.
                 dataGridView1.Rows.RemoveAt(dataGridView1.SelectedRows[0].Index);
             }
         }

@@ -218,6 +218,11 @@ namespace TELLETRA.Tests
                 Assert.Equal(0, Form1.FindbyBlock(2).state & 2);
                 serial.ProcessCanCmd(":SBFE0N9000130005;");
                 Assert.Equal(0, Form1.FindbyBlock(2).state & 2);
+
+                serial.com = new System.IO.Ports.SerialPort("/dev/nx-no-such-port");
+                var rloc = System.Threading.Tasks.Task.Run(() => serial.RLOC(3));
+                Assert.True(rloc.Wait(10000), "RLOC waits for ever when no command station answers");
+                Assert.Equal(-1, rloc.Result);
             }
             finally
             {

@@ -107,7 +107,9 @@ namespace TELLETRA.Tests
             using (Form1 form = Open())
             {
                 Form1.RouteData route = Form1.layoutdata.routedata[0];
+                Image shown = Field<PictureBox>(form, "pictureBox1").Image;
                 form.SetNXRoute(route);
+                Assert.Throws<ArgumentException>(() => shown.Width);
                 Assert.True(route.inuse);
                 foreach (int block in new[] { 2, 3, 4 })
                     Assert.Equal(1, Form1.FindbyBlock(block).state & 1);
@@ -142,6 +144,28 @@ namespace TELLETRA.Tests
 
                 Form1.RSfeedback(2, 0x01);
                 Assert.Equal(2, Form1.FindbyBlock(2).state & 2);
+
+                Exception seen = null;
+                var stop = new System.Threading.ManualResetEventSlim();
+                var feedback = new System.Threading.Thread(() =>
+                {
+                    try
+                    {
+                        for (; !stop.IsSet; Form1.LenzInputLog = "")
+                        {
+                            Form1.RSfeedback(2, 0x01);
+                            Form1.trackcircuitChange(new Point(18, 5), false);
+                        }
+                    }
+                    catch (Exception ex) { seen = ex; }
+                });
+                feedback.Start();
+                string layout = TempFile(ExampleLayout);
+                for (int i = 0; i < 20 && seen == null; i++)
+                    form.OpenLayout(layout);
+                stop.Set();
+                feedback.Join();
+                Assert.Null(seen);
             }
         }
 
@@ -152,8 +176,13 @@ namespace TELLETRA.Tests
             {
                 using (var routes = new RouteTable())
                 {
+                    routes.Show();
                     DataGridView grid = Field<DataGridView>(routes, "dataGridView1");
                     Assert.Equal("1", grid.Rows[0].Cells["from"].Value);
+                    grid.Rows[0].Cells["blocks"].Value = "2,";
+                    Call(routes, "saveBtn_Click", routes, EventArgs.Empty);
+                    Assert.True(routes.Visible);
+                    Assert.Equal(new List<int> { 2 }, Form1.layoutdata.routedata.Single().trackblocks);
                     grid.Rows[0].Cells["blocks"].Value = "2, 3";
                     Call(routes, "saveBtn_Click", routes, EventArgs.Empty);
                 }
@@ -162,7 +191,17 @@ namespace TELLETRA.Tests
                 Form1.layoutChanged = false;
                 using (var texts = new TextTable())
                 {
+                    texts.Show();
                     DataGridView grid = Field<DataGridView>(texts, "dataGridView1");
+                    grid.Rows[1].Selected = true;
+                    Call(texts, "DeleteBtn_Click", texts, EventArgs.Empty);
+                    Assert.Equal(2, grid.Rows.Count);
+                    grid.Rows[0].Cells["X"].Value = "x";
+                    Call(texts, "SaveBtn_Click", texts, EventArgs.Empty);
+                    Assert.True(texts.Visible);
+                    Assert.Equal("Test", Form1.layoutdata.textdata.Single().text);
+                    Assert.False(Form1.layoutChanged);
+                    grid.Rows[0].Cells["X"].Value = "1";
                     grid.Rows[0].Cells["Text"].Value = "Platform 1";
                     grid.Rows[0].Cells["Center"].Value = "1";
                     Call(texts, "SaveBtn_Click", texts, EventArgs.Empty);
@@ -210,7 +249,7 @@ namespace TELLETRA.Tests
         }
 
         [Fact]
-        public void Edit_actions_mark_changes_and_show_routes_to_leaves_no_entrance()
+        public void Edit_actions_mark_changes_and_showing_routes_leaves_no_entrance()
         {
             using (Form1 form = Open())
             {
@@ -223,6 +262,16 @@ namespace TELLETRA.Tests
                 form.from = -1;
                 Call(form, "showRoutesToToolStripMenuItem_Click", form, EventArgs.Empty);
                 Assert.Equal(-1, form.from);
+                Form1.MouseTrack = Form1.FindbyBlock(5);
+                Call(form, "showRoutesFromToolStripMenuItem_Click", form, EventArgs.Empty);
+                Assert.Equal(-1, form.from);
+
+                Form1.layoutdata.textdata[0].location = new Point(5, 0);
+                Form1.MoveTopLeft = new Point(5, 0);
+                Form1.MoveBottomRight = new Point(5, 1);
+                Call(form, "MoveTrackBlocks", 1, 0);
+                Assert.Equal(new Point(6, 1), Form1.FindbyBlock(1).location);
+                Assert.Equal(new Point(6, 0), Form1.layoutdata.textdata[0].location);
 
                 string log = Path.Combine(Path.GetTempPath(), "telletra-" + Guid.NewGuid().ToString("N") + ".log");
                 Form1.LogFile = new StreamWriter(log);
