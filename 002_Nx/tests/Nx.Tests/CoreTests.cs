@@ -65,10 +65,13 @@ public class CoreTests
         Assert.Contains("Hello from nx.csx! Shop", Run(root, "hello").Output);
         Assert.Contains("  hello ", Run(root, "--help").Output);
 
-        File.WriteAllText(Path.Combine(root, "nx.csx"), "this is not C#");
-        var broken = Run(root, "--help");
-        Assert.Contains("加载项目脚本失败", broken.Output);
-        Assert.Contains("  init ", broken.Output);
+        foreach (var script in new[] { "this is not C#", "int[] numbers = \"s\";" })
+        {
+            File.WriteAllText(Path.Combine(root, "nx.csx"), script);
+            var broken = Run(root, "--help");
+            Assert.Contains("加载项目脚本失败", broken.Output);
+            Assert.Contains("  init ", broken.Output);
+        }
     }
 
     [Fact]

@@ -69,7 +69,7 @@ public class DeployTests(DeployFixture fixture) : IClassFixture<DeployFixture>
                         "ensureWritableDirectories": ["shared/logs"], "preBuildCommands": ["echo prebuild-ran > artifacts/prebuild.txt"] } },
                     "staging": { "transport": "ssh", "appRoot": "/srv/staging", "docker": { "image": "nxdemo/web:latest", "composeFiles": ["deploy/docker-compose.yml"] } } } },
                 "svc": { "kind": "aspnet-service", "project": "WebApp/WebApp.csproj",
-                  "environments": { "local": { "transport": "local", "appRoot": "{{appRoot}}/svc", "serviceName": "nxdemo-svc",
+                  "environments": { "local": { "transport": "local", "appRoot": "{{appRoot}}/svc", "serviceName": "nxdemo-svc", "listenUrl": "http://[::]:5000",
                                                "healthCheckUrl": "http://127.0.0.1:{{healthPort}}/" } } } } }
             """);
         Directory.CreateDirectory(Path.Combine(root, "artifacts"));
@@ -169,7 +169,8 @@ public class DeployTests(DeployFixture fixture) : IClassFixture<DeployFixture>
             Assert.Equal("active", File.ReadAllText(Path.Combine(env["SYSTEMCTL_STANDIN_STATE"], "nxdemo-svc")).Trim());
             Assert.Contains("restart nxdemo-svc", File.ReadAllText(Path.Combine(env["SYSTEMCTL_STANDIN_STATE"], "calls.log")));
             Assert.True(Run(root, env, "deploy", "svc").Has("跳过 local:"));
-            Assert.True(Run(root, env, "deploy", "status", "svc").Has("active"));
+            var status = Run(root, env, "deploy", "status", "svc");
+            Assert.True(status.Has("Listen URL: http://[::]:5000") && status.Has("active"), status.Output);
             Assert.Equal(1, Run(root, env, "deploy", "svc", "--strategy", "full").ExitCode);
 
             Write(root, "Directory.Build.props", "<Project><PropertyGroup><Version>1.2.2</Version></PropertyGroup></Project>");
@@ -205,7 +206,7 @@ public class DeployTests(DeployFixture fixture) : IClassFixture<DeployFixture>
         var env = fixture.Env;
 
         var rendered = Run(root, env, "deploy", "proxy-config", "web");
-        Assert.True(rendered.Has($"server_name {name}.local;") && rendered.Has($"proxy_pass http://127.0.0.1:{appPort};") && rendered.Has("X-Nx-Demo"), rendered.Output);
+        Assert.True(rendered.Has($"server_name {name}.local;") && rendered.Has($"server 127.0.0.1:{appPort};") && rendered.Has("proxy_pass http://web_prod;") && rendered.Has("X-Nx-Demo"), rendered.Output);
 
         using var app = Serve(appPort, "Hello World!");
         try

@@ -84,14 +84,31 @@ public class LintCheckTests
         var generic = TempDir();
         Write(generic, "App.razor", "<Router />");
         Assert.Contains("没有发现问题！", Run(generic, "lint").Output);
+
+        var routes = TempDir();
+        Write(routes, "Roles.csproj", NextUIProject);
+        Write(routes, "Pages/[slug]/Item.razor", "@page \"/item\"\n@inherits SxComponentBase\n\n<h1>标题</h1>\n");
+        Write(routes, "src/NextUI.Roles.Server/RolesEndpoints.cs", """
+            public static class RolesEndpoints
+            {
+                [SxAgentAction(Domain = AccessControlFeatureKey, Name = "delete-role")]
+                public static System.Threading.Tasks.Task DeleteRoleAsync(string id) => Task.CompletedTask;
+                [SxAgentAction(Domain = AccessControlFeatureKey, ReadOnly = true)]
+                public static Task ListRolesAsync() => Task.CompletedTask;
+            }
+            """);
+        var located = Run(routes, "lint");
+        Assert.True(located.Has("Pages/[slug]/Item.razor:2") && located.Has("'DeleteRoleAsync'") && located.Has("RolesEndpoints.cs:3:5"), located.Output);
     }
 
     [Fact]
     public void Lint_fix_rewrites_NX001_and_NX003_in_place()
     {
         var root = LintApp();
-        Assert.Contains("已修复 2 个问题。", Run(root, "lint", "--fix").Output);
+        Write(root, "Shared/MainLayout.razor", "@inherits LayoutComponentBase\n@using Shop.Shared\n\n<main>@Body</main>\n");
+        Assert.Contains("已修复 3 个问题。", Run(root, "lint", "--fix").Output);
         Assert.Contains("<SxAppRoot>", File.ReadAllText(Path.Combine(root, "App.razor")));
+        Assert.StartsWith("@inherits LayoutComponentBase\n@using Shop.Shared\n\n<SxAppRoot>\n<main>", File.ReadAllText(Path.Combine(root, "Shared/MainLayout.razor")));
         Assert.Contains("@inherits SxComponentBase\n@inject INextUILocalizer L", File.ReadAllText(Path.Combine(root, "Pages/Counter.razor")).Replace("\r", ""));
         Assert.Contains("没有发现问题！", Run(root, "lint", "--rule", "NX001", "NX003").Output);
     }
@@ -121,6 +138,9 @@ public class LintCheckTests
     public void Check_flags_bad_launch_settings_missing_wwwroot_and_ignores_bin_only_by_segment()
     {
         var root = CheckApp();
+        Write(root, "Client/Properties/launchSettings.json", "{\"profiles\":{\"http\":{\"applicationUrl\":\"http://localhost:5002\"},\"https\":{\"applicationUrl\":\"https://localhost:5003;http://localhost:5002\"}}}");
+        var launch = Run(root, "check", "--checker", "NX-LAUNCH-001");
+        Assert.True(launch.Has("Production 环境") && !launch.Has("端口 5002"), launch.Output);
         Write(root, "Client/Properties/launchSettings.json", "{ broken");
         Assert.True(Run(root, "check", "--checker", "NX-LAUNCH-001").Has("launchSettings.json 解析失败"));
         Directory.Delete(Path.Combine(root, "Client/wwwroot"), true);

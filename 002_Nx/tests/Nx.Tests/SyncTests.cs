@@ -35,6 +35,13 @@ public class SyncTests
         var agents = File.ReadAllText(Path.Combine(root, "AGENTS.md"));
         Assert.Contains("<!-- BEGIN NEXTUI-AGENTS hash=", agents);
         Assert.Contains("<!-- BEGIN NEXTUI-SPEC-KIT-POINTER hash=", agents);
+
+        var orphan = TempDir();
+        Write(orphan, "AGENTS.md", "# Mine\n<!-- BEGIN NEXTUI-SPEC-KIT-POINTER hash=1234abcd -->\nkeep this\n");
+        Run(orphan, "sync", "--add", "spec-kit");
+        Run(orphan, "sync");
+        var kept = File.ReadAllText(Path.Combine(orphan, "AGENTS.md"));
+        Assert.True(kept.Contains("keep this") && kept.Split("BEGIN NEXTUI-SPEC-KIT-POINTER").Length == 3, kept);
     }
 
     [Fact]

@@ -266,13 +266,13 @@ public static class AiCommand
             provider = factory.GetProvider(providerName);
             if (provider == null)
             {
-                AnsiConsole.MarkupLine($"[red]Unknown provider: {providerName}[/]");
+                AnsiConsole.MarkupLine($"[red]Unknown provider: {providerName.EscapeMarkup()}[/]");
                 ListProviders(factory);
                 return;
             }
             if (!provider.IsAvailable)
             {
-                AnsiConsole.MarkupLine($"[red]Provider {provider.Name} is unavailable: {provider.UnavailableReason}[/]");
+                AnsiConsole.MarkupLine($"[red]Provider {provider.Name} is unavailable: {provider.UnavailableReason?.EscapeMarkup()}[/]");
                 return;
             }
         }

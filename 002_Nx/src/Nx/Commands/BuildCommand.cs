@@ -37,7 +37,7 @@ public static class BuildCommand
             // synchronously.
             await Task.CompletedTask;
 
-            AnsiConsole.Write(new Rule($"[yellow]{context.Config.Name} 构建流程[/]"));
+            AnsiConsole.Write(new Rule($"[yellow]{context.Config.Name.EscapeMarkup()} 构建流程[/]"));
 
             // 清理构建产物（使用 dotnet clean）
             if (rebuild)
@@ -45,7 +45,7 @@ public static class BuildCommand
                 AnsiConsole.MarkupLine("[yellow]🧹 清理构建产物...[/]");
                 if (useSolution)
                 {
-                    CleanSolution(context);
+                    CleanSolution(context, configuration);
                 }
                 else if (!string.IsNullOrEmpty(projectId))
                 {
@@ -330,14 +330,14 @@ public static class BuildCommand
     #region 清理逻辑
 
     [ExcludeFromCodeCoverage(Justification = "Runs `dotnet clean` on the solution — real process IO.")]
-    private static void CleanSolution(NxContext context)
+    private static void CleanSolution(NxContext context, string configuration)
     {
         var solutionPath = Path.Combine(context.RootDirectory, "NextUI.sln");
         if (File.Exists(solutionPath))
         {
             // Clean output is silenced and its result ignored, so a failed clean never stops the
             // build that follows.
-            Shell.Dotnet(new[] { "clean", solutionPath }, context.RootDirectory, silent: true);
+            Shell.Dotnet(new[] { "clean", solutionPath, "-c", configuration }, context.RootDirectory, silent: true);
         }
     }
 

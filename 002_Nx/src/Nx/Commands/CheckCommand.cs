@@ -44,7 +44,7 @@ public static class CheckCommand
             return;
         }
 
-        AnsiConsole.Write(new Rule($"[yellow]{context.Config.Name} 配置检查[/]").LeftJustified());
+        AnsiConsole.Write(new Rule($"[yellow]{context.Config.Name.EscapeMarkup()} 配置检查[/]").LeftJustified());
         AnsiConsole.MarkupLine($"[grey]项目类型: {context.GetProjectTypeDisplayName()}[/]\n");
 
         List<CheckResult> results;
@@ -56,7 +56,7 @@ public static class CheckCommand
             // checker that returns nothing is reported the same way.
             if (results.Count == 0)
             {
-                AnsiConsole.MarkupLine($"[yellow]未找到检查器: {checkerId}[/]");
+                AnsiConsole.MarkupLine($"[yellow]未找到检查器: {checkerId.EscapeMarkup()}[/]");
                 AnsiConsole.MarkupLine("[grey]使用 --list 查看所有可用检查器[/]");
                 return;
             }

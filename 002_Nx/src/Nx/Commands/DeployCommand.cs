@@ -441,9 +441,9 @@ public static class DeployCommand
         var label = resolved.Target.DisplayName ?? resolved.TargetName;
         AnsiConsole.Write(new Rule($"[yellow]{label} · {resolved.EnvironmentName}[/]").LeftJustified());
         if (!string.IsNullOrWhiteSpace(resolved.Environment.PublicOrigin))
-            AnsiConsole.MarkupLine($"[grey]Public Origin:[/] {resolved.Environment.PublicOrigin}");
+            AnsiConsole.MarkupLine($"[grey]Public Origin:[/] {resolved.Environment.PublicOrigin.EscapeMarkup()}");
         if (!string.IsNullOrWhiteSpace(resolved.Environment.ListenUrl))
-            AnsiConsole.MarkupLine($"[grey]Listen URL:[/] {resolved.Environment.ListenUrl}");
+            AnsiConsole.MarkupLine($"[grey]Listen URL:[/] {resolved.Environment.ListenUrl.EscapeMarkup()}");
         AnsiConsole.MarkupLine($"[grey]Transport:[/] {resolved.Environment.Transport}");
         AnsiConsole.MarkupLine($"[grey]App Hosts:[/] {DescribeExecutionHosts(resolved.Environment)}");
         var proxySummary = DescribeProxySummary(resolved.Environment);

@@ -324,7 +324,7 @@ public static class DocCommand
         var content = engine.ReadContent(doc);
 
         AnsiConsole.Write(new Rule($"[cyan]{doc.DisplayTitle.EscapeMarkup()}[/]") { Justification = Justify.Left });
-        AnsiConsole.MarkupLine($"[grey]路径: {doc.Path}[/]\n");
+        AnsiConsole.MarkupLine($"[grey]路径: {doc.Path.EscapeMarkup()}[/]\n");
 
         RenderMarkdown(content);
 
@@ -373,10 +373,9 @@ public static class DocCommand
             // Fall back: render individually
             var content = engine.ReadContent(doc);
             var html = engine.ConvertToHtml(content, doc.DisplayTitle);
-            // The temp file name uses the raw doc.Name, not SanitizePathName, so the name here can
-            // differ from the cached one. The file is overwritten on each open and never removed
-            // here.
-            var tempPath = Path.Combine(Path.GetTempPath(), $"nx-doc-{doc.Name}.html");
+            // The temp file name uses the same sanitized name as the cached one. The file is
+            // overwritten on each open and never removed here.
+            var tempPath = Path.Combine(Path.GetTempPath(), $"nx-doc-{SanitizePathName(doc.Name)}.html");
             File.WriteAllText(tempPath, html);
             cachedPath = tempPath;
         }

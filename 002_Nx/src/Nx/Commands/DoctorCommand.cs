@@ -29,7 +29,7 @@ public static class DoctorCommand
         await Task.CompletedTask;
 
         AnsiConsole.Write(new Rule("[yellow]Nx 环境诊断[/]") { Justification = Justify.Left });
-        AnsiConsole.MarkupLine($"项目根目录: [green]{context.RootDirectory}[/]");
+        AnsiConsole.MarkupLine($"项目根目录: [green]{context.RootDirectory.EscapeMarkup()}[/]");
 
         string typeColor = context.ProjectType switch
         {
@@ -146,7 +146,7 @@ public static class DoctorCommand
                 var helloCmd = new Command("hello", "一个动态加载的项目脚本示例");
                 helloCmd.SetHandler(() => {
                     LogSuccess("Hello from nx.csx!");
-                    AnsiConsole.MarkupLine($"当前项目名: [yellow]{Context.Config.Name}[/]");
+                    AnsiConsole.MarkupLine($"当前项目名: [yellow]{Context.Config.Name.EscapeMarkup()}[/]");
                 });
 
                 RootCommand.AddCommand(helloCmd);
@@ -215,7 +215,7 @@ public static class DoctorCommand
                 ("设计规范 (spec-kit): [yellow]已过期[/]",
                  "[yellow]建议: 运行 [white]nx sync[/] 同步最新设计规范。[/]"),
             DocDriftStatus.Tampered =>
-                ($"设计规范 (spec-kit): [red]managed 树被手改/缺文件[/] ({result.OffendingFile})",
+                ($"设计规范 (spec-kit): [red]managed 树被手改/缺文件[/] ({result.OffendingFile?.EscapeMarkup()})",
                  "[yellow]建议: 运行 [white]nx sync --upgrade --bundle spec-kit[/] 恢复。[/]"),
             _ => (null, null)
         };

@@ -64,9 +64,7 @@ namespace Nx.Commands
                 return;
             }
 
-            // Config.Name is interpolated into markup unescaped, so markup brackets in it are
-            // parsed as style tags.
-            AnsiConsole.Write(new Rule($"[yellow]{context.Config.Name} 代码检查[/]").LeftJustified());
+            AnsiConsole.Write(new Rule($"[yellow]{context.Config.Name.EscapeMarkup()} 代码检查[/]").LeftJustified());
             AnsiConsole.MarkupLine($"[grey]项目类型: {context.GetProjectTypeDisplayName()}[/]\n");
 
             // 构建上下文
@@ -175,7 +173,7 @@ namespace Nx.Commands
                 // The path is shown relative to the project to keep lines short. The issue keeps
                 // its original FilePath.
                 var relativePath = context.GetRelativePath(fileGroup.Key);
-                AnsiConsole.MarkupLine($"\n[white bold]{relativePath}[/]");
+                AnsiConsole.MarkupLine($"\n[white bold]{relativePath.EscapeMarkup()}[/]");
 
                 // Issues without a line number sort before numbered ones, because null Line values
                 // compare lowest.
@@ -193,13 +191,12 @@ namespace Nx.Commands
                     var location = issue.Line.HasValue ? $":{issue.Line}" : "";
                     if (issue.Column.HasValue) location += $":{issue.Column}";
 
-                    AnsiConsole.MarkupLine($"  {severityIcon} [{GetSeverityColor(issue.Severity)}]{issue.RuleId}[/] {issue.Message}");
+                    AnsiConsole.MarkupLine($"  {severityIcon} [{GetSeverityColor(issue.Severity)}]{issue.RuleId}[/] {issue.Message.EscapeMarkup()} [grey]{relativePath.EscapeMarkup()}{location}[/]");
                     
                     if (!string.IsNullOrEmpty(issue.CodeSnippet))
                     {
                         // Snippets are source text that may contain '[' or ']'. They are escaped
-                        // so Spectre does not read them as markup. Messages and rule ids are not
-                        // escaped.
+                        // so Spectre does not read them as markup, as are messages and paths.
                         AnsiConsole.MarkupLine($"    [grey]{Markup.Escape(issue.CodeSnippet)}[/]");
                     }
 

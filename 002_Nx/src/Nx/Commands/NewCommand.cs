@@ -76,22 +76,21 @@ namespace Nx.Commands
                     // Only packages named NextUI.Templates.*.nupkg in the local feed are
                     // candidates.
                     var nupkgFiles = Directory.GetFiles(context.LocalNugetFeed, "NextUI.Templates.*.nupkg");
-                    // Picks the highest parsed version. Files whose version cannot be parsed are
-                    // skipped, so the result is null if none parse.
+                    // Picks the highest parsed version, the release before a prerelease of the same
+                    // number. Files whose version cannot be parsed are skipped, so the result is
+                    // null if none parse.
                     var latestPackage = nupkgFiles
                         .Select(f => new { Path = f, Version = ExtractNuGetVersion(f) })
                         .Where(x => x.Version != null)
                         .OrderByDescending(x => x.Version)
+                        .ThenBy(x => Path.GetFileNameWithoutExtension(x.Path)["NextUI.Templates.".Length..].Contains('-'))
                         .Select(x => x.Path)
                         .FirstOrDefault();
 
                     if (latestPackage != null)
                     {
                         AnsiConsole.MarkupLine($"找到模版包: [green]{Path.GetFileName(latestPackage)}[/]");
-                        // installed is set to true without checking this call's result. Failure to
-                        // install shows up later as a failed dotnet new.
-                        Shell.Dotnet(new[] { "new", "install", latestPackage });
-                        installed = true;
+                        installed = Shell.Dotnet(new[] { "new", "install", latestPackage });
                     }
                 }
 
@@ -339,7 +338,7 @@ RootCommand.AddCommand(helloCmd);
                 // 去掉可能存在的后缀（比如 -beta）
                 var dashIndex = versionPart.IndexOf('-');
                 // The prerelease suffix is dropped before parsing. As a result "1.2.3-beta" and
-                // "1.2.3" compare as equal versions.
+                // "1.2.3" compare as equal versions, and the caller prefers the release.
                 if (dashIndex >= 0)
                 {
                     versionPart = versionPart.Substring(0, dashIndex);

@@ -111,8 +111,7 @@ public static class SyncCommand
             // first one that matches runs.
             if (!string.IsNullOrWhiteSpace(add))
             {
-                AddBundle(root, projectName, add!, preview, console);
-                return 0;
+                return AddBundle(root, projectName, add!, preview, console) ? 0 : 1;
             }
             if (!string.IsNullOrWhiteSpace(pin))
             {
@@ -185,14 +184,14 @@ public static class SyncCommand
     }
 
     /// <summary>解析 <c>--add spec</c>：订阅并同步（钉住若选 pin）。内嵌即按锁冻结；非内嵌版本提示 materialize 边界。</summary>
-    internal static void AddBundle(string root, string projectName, string spec, bool preview, IAnsiConsole? console)
+    internal static bool AddBundle(string root, string projectName, string spec, bool preview, IAnsiConsole? console)
     {
         var (id, pinVersion) = ParseSpec(spec);
         var manifest = DocBundleLoader.LoadManifest(id);
         if (manifest is null)
         {
             console?.MarkupLine($"[red]未知套件 {id}。当前 CLI 内嵌：{string.Join(", ", DocBundleLoader.DiscoverBundleIds())}[/]");
-            return;
+            return false;
         }
 
         var lockFile = BootstrapLock(root);
@@ -219,11 +218,12 @@ public static class SyncCommand
             // 仍记录意图（Check 会把它报为 PinnedNewerAvailable），不伪造内容。
             console?.MarkupLine($"[yellow]注意: 当前 CLI 内嵌 {id} {manifest.Version}，无法 materialize 钉住的 {entry.Version}（冻结式 pin 只能冻结你已有的版本）。已记录意图；要取得 {entry.Version} 请把 NextUI.Cli 固定到内嵌该版本的构建。[/]");
             if (!preview) lockFile.Save(root);
-            return;
+            return true;
         }
 
         SyncOneBundle(root, projectName, manifest, entry, preview, console);
         if (!preview) lockFile.Save(root);
+        return true;
     }
 
     /// <summary>解析 <c>--pin spec</c>：钉到指定/冻结/解钉。内嵌即写入；非内嵌记录意图并提示边界。</summary>
@@ -377,9 +377,9 @@ public static class SyncCommand
                                 && SyncAgentsCommand.ReadStampedHash(System.IO.Path.Combine(root, "AGENTS.md")) != null;
 
         var targets = SelectTargets(lockFile, only);
-        // This mirrors BootstrapLock but reads only: agents is added to the targets list, and the
-        // lock itself is never touched.
-        if (legacyWithoutLock && !targets.Contains("agents"))
+        // This mirrors BootstrapLock but reads only: with no --bundle filter, agents is added to
+        // the targets list, and the lock itself is never touched.
+        if (legacyWithoutLock && (only == null || only.Count == 0) && !targets.Contains("agents"))
             targets = new List<string>(targets) { "agents" };
 
         if (targets.Count == 0)
@@ -431,7 +431,7 @@ public static class SyncCommand
                     anyIssue = true;
                     break;
                 case DocDriftStatus.Tampered:
-                    console?.MarkupLine($"[red]{id}: managed 树被手改/缺文件 ({check.OffendingFile})[/] — 运行 `nx sync --upgrade --bundle {id}` 恢复");
+                    console?.MarkupLine($"[red]{id}: managed 树被手改/缺文件 ({check.OffendingFile?.EscapeMarkup()})[/] — 运行 `nx sync --upgrade --bundle {id}` 恢复");
                     anyIssue = true;
                     break;
             }

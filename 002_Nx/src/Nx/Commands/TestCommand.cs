@@ -35,7 +35,7 @@ public static class TestCommand
         // 任务优先: Test (并行编排)
         // ==========================================
         var mode = all ? "全量" : "快速";
-        AnsiConsole.Write(new Rule($"[yellow]{context.Config.Name} 测试流程 ({mode})[/]"));
+        AnsiConsole.Write(new Rule($"[yellow]{context.Config.Name.EscapeMarkup()} 测试流程 ({mode})[/]"));
 
         var orchestrator = Path.Combine(context.RootDirectory, "tests", "run-all.sh");
         // On non-Windows systems the bash orchestrator is used whenever it exists, and the serial

@@ -37,7 +37,7 @@ public static class WatchCommand
             // runTargets keys are stored in lower case.
             if (!context.Config.RunTargets.TryGetValue(target.ToLower(), out var runTarget))
             {
-                AnsiConsole.MarkupLine($"[red]错误: 未知监视目标 '{target}'[/]");
+                AnsiConsole.MarkupLine($"[red]错误: 未知监视目标 '{target.EscapeMarkup()}'[/]");
                 return;
             }
 

@@ -102,9 +102,10 @@ internal static class ReverseProxyManager
         // The upstream block name is built from both target and environment, so several generated
         // files on one nginx do not declare the same upstream.
         var upstreamName = $"{SanitizeToken(resolved.TargetName)}_{SanitizeToken(resolved.EnvironmentName)}";
-        // Only scheme, host and port are kept; any path or query in the upstream URL is dropped,
-        // and Uri supplies the default port when none is given (80 for http).
-        var upstreamDirective = $"{upstreamUri.Scheme}://{upstreamUri.Host}:{upstreamUri.Port}";
+        // proxy_pass goes through the upstream block below, so its keepalive pool is used; any path
+        // or query in the upstream URL is dropped, and Uri supplies the default port when none is
+        // given (80 for http).
+        var upstreamDirective = $"{upstreamUri.Scheme}://{upstreamName}";
         var builder = new System.Text.StringBuilder();
         // The timestamp makes every render differ, so the output cannot be compared across runs to
         // detect changes.

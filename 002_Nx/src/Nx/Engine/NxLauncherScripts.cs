@@ -289,7 +289,7 @@ if (-not [string]::IsNullOrWhiteSpace($requiredVersion) -and (Test-VersionLess $
 
 $null = dotnet nx --version 2>$null
 if ($LASTEXITCODE -eq 0) {
-    dotnet nx -- $args
+    dotnet nx $args
     exit $LASTEXITCODE
 }
 

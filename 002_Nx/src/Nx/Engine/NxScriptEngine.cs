@@ -53,11 +53,11 @@ namespace Nx.Engine
                     ctx.Status("正在加载项目脚本 nx.csx...");
                     string scriptContent = await File.ReadAllTextAsync(scriptPath);
                     
-                    // The script can only use types from the referenced assemblies and the listed
-                    // namespaces unless it adds its own directives.
+                    // The script can only use types from the default, command-line and nx
+                    // assemblies and the listed namespaces unless it adds its own directives.
                     var options = ScriptOptions.Default
-                        .WithReferences(typeof(System.CommandLine.RootCommand).Assembly)
-                        .WithReferences(typeof(NxContext).Assembly)
+                        .AddReferences(typeof(System.CommandLine.RootCommand).Assembly)
+                        .AddReferences(typeof(NxContext).Assembly)
                         .WithImports("System", "System.IO", "System.Collections.Generic", 
                                    "System.CommandLine", "Nx.Engine", "Spectre.Console");
 
@@ -69,7 +69,7 @@ namespace Nx.Engine
                 {
                     // Compile and runtime errors are reported and then swallowed, so a broken
                     // nx.csx does not stop the CLI; the built-in commands still work.
-                    AnsiConsole.MarkupLine($"[red]加载项目脚本失败: {ex.Message}[/]");
+                    AnsiConsole.MarkupLine($"[red]加载项目脚本失败: {ex.Message.EscapeMarkup()}[/]");
                     AnsiConsole.WriteException(ex);
                 }
             });

@@ -53,10 +53,11 @@ public static class SpecKitPointer
 
         // 归一化到 LF 再定位/拼接，避免 CRLF 把 "\n\n" 的分节变成块内空行、下次 sync 越积越多；不跨 OS 保留 CR。
         var raw = File.ReadAllText(path).Replace("\r\n", "\n").Replace("\r", "\n");
-        var b = raw.IndexOf(BeginPrefix, StringComparison.Ordinal);
-        var e = raw.IndexOf(EndMarker, StringComparison.Ordinal);
-        // Only an END marker that follows a BEGIN marker counts as a region; an orphan BEGIN or a
-        // lone END falls through and a fresh region is appended at the end of the file.
+        // The region is the first END after a BEGIN, paired with the last BEGIN before that END, so
+        // an orphan BEGIN above it stays user text. With no such pair (an orphan BEGIN or a lone
+        // END only) a fresh region is appended at the end of the file.
+        var e = raw.IndexOf(EndMarker, Math.Max(0, raw.IndexOf(BeginPrefix, StringComparison.Ordinal)), StringComparison.Ordinal);
+        var b = e < 0 ? -1 : raw.LastIndexOf(BeginPrefix, e, StringComparison.Ordinal);
         if (b >= 0 && e > b)
         {
             var before = raw[..b];

@@ -166,6 +166,10 @@ public class LintEngine
             {
                 rootDir = targetPath;
             }
+            else
+            {
+                throw new FileNotFoundException($"路径不存在: {context.TargetPath}", targetPath);
+            }
         }
 
         // 递归收集文件

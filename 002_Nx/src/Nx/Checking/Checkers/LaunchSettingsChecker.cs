@@ -34,9 +34,9 @@ public class LaunchSettingsChecker : IProjectChecker
             return Task.FromResult<IEnumerable<CheckResult>>(results);
         }
 
-        // Maps each port to "path (profile)" entries; one profile listing the same port twice also
-        // counts as a clash.
-        var portsFound = new Dictionary<int, List<string>>();
+        // Maps each port to the files and profiles that use it; a clash needs two files, so the
+        // profiles of one project may share a port.
+        var portsFound = new Dictionary<int, List<(string File, string Profile)>>();
 
         foreach (var file in launchSettingsFiles)
         {
@@ -67,8 +67,8 @@ public class LaunchSettingsChecker : IProjectChecker
                                 if (port.HasValue)
                                 {
                                     if (!portsFound.ContainsKey(port.Value))
-                                        portsFound[port.Value] = new List<string>();
-                                    portsFound[port.Value].Add($"{relativePath} ({profileName})");
+                                        portsFound[port.Value] = new List<(string File, string Profile)>();
+                                    portsFound[port.Value].Add((relativePath, profileName));
                                 }
 
                                 // 检查 HTTPS
@@ -117,12 +117,12 @@ public class LaunchSettingsChecker : IProjectChecker
         // 检查端口冲突
         foreach (var (port, files) in portsFound)
         {
-            // Ports used by just one entry are not reported, even in verbose mode.
-            if (files.Count > 1)
+            // Ports used by just one file are not reported, even in verbose mode.
+            if (files.Select(f => f.File).Distinct().Count() > 1)
             {
                 results.Add(CheckResult.Warning(Id, Name,
                     $"端口 {port} 被多个项目使用",
-                    string.Join("\n", files.Select(f => $"  - {f}")),
+                    string.Join("\n", files.Select(f => $"  - {f.File} ({f.Profile})")),
                     "考虑为不同项目分配不同端口以避免冲突",
                     null));
             }

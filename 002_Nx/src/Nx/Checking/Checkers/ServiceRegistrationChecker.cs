@@ -44,7 +44,7 @@ public class ServiceRegistrationChecker : IProjectChecker
 
             // 检查 NextUI 服务注册
             var hasServiceRegistration = Regex.IsMatch(content,
-                @"AddNextUI|AddNextUIServices",
+                @"\bAddNextUI(?:Services)?\b",
                 RegexOptions.IgnoreCase);
 
             // 检查本地化服务

@@ -31,10 +31,11 @@ public class MissingFeatureAccessRule : ILintRule
 
     /// <summary>
     /// The attributes group is lazy and stops at the first ")]", so an attribute argument
-    /// containing ")]" inside a string cuts the captured text short.
+    /// containing ")]" inside a string cuts the captured text short. The return type may be
+    /// qualified with dots or be a tuple.
     /// </summary>
     private static readonly Regex AgentActionRegex = new(
-        @"\[SxAgentAction\s*\((?<attributes>[\s\S]*?)\)\]\s*(?:public|private|internal|protected)\s+(?:static\s+)?(?:async\s+)?[\w<>\[\],\s\?]+\s+(?<name>[A-Za-z_]\w*)\s*\(",
+        @"\[SxAgentAction\s*\((?<attributes>[\s\S]*?)\)\]\s*(?:public|private|internal|protected)\s+(?:static\s+)?(?:async\s+)?[\w<>\[\],\s\?\.\(\)]+\s+(?<name>[A-Za-z_]\w*)\s*\(",
         RegexOptions.Compiled);
 
     private static readonly Regex ModuleUiClassRegex = new(
@@ -82,10 +83,11 @@ public class MissingFeatureAccessRule : ILintRule
             AnalyzeAdminModuleSurface(filePath, content, issues);
         }
 
-        // The access-control string is matched case-insensitively here, while the attribute check
-        // later inspects only the Domain assignment.
+        // The access-control string or constant is matched here, while the attribute check later
+        // inspects only the Domain assignment.
         if (content.Contains("[SxAgentAction", StringComparison.Ordinal) &&
-            content.Contains("admin.access-control", StringComparison.OrdinalIgnoreCase))
+            (content.Contains("admin.access-control", StringComparison.OrdinalIgnoreCase) ||
+             content.Contains("AccessControlFeatureKey", StringComparison.OrdinalIgnoreCase)))
         {
             AnalyzeAccessControlAgentActions(filePath, content, issues);
         }

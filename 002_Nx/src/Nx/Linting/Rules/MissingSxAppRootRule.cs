@@ -56,8 +56,9 @@ public class MissingSxAppRootRule : ILintRule
 
     public Task<LintFix?> GetFixAsync(LintIssue issue, string content)
     {
-        // 包裹整个内容
-        var newContent = "<SxAppRoot>\n" + content + "\n</SxAppRoot>";
+        // 包裹整个内容; leading directives (@inherits, @using, ...) stay above it, where Razor reads them
+        var directives = Regex.Match(content, @"^(?:[ \t]*@(?:inherits|using|inject|namespace|layout|page|implements|attribute|typeparam|rendermode)\b[^\n]*\n|[ \t]*\r?\n)*").Value;
+        var newContent = directives + "<SxAppRoot>\n" + content[directives.Length..] + "\n</SxAppRoot>";
 
         return Task.FromResult<LintFix?>(new LintFix
         {
