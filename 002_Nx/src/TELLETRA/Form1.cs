@@ -77,6 +77,7 @@ namespace TELLETRA
         public static bool layoutChanged = false;
 
         public static string LenzInputLog = "";
+        private static readonly object LenzInputLogLock = new object();
 
         public static int dpiscale = 96;
 
@@ -311,23 +312,24 @@ namespace TELLETRA
 
         private void timer1_Tick(object sender, EventArgs e) {
             int save;
-            // Worker threads only set DrawTrackFlag. The redraw happens here on the UI thread, and
-            // the flag is then cleared.
+            // Worker threads only set DrawTrackFlag. The redraw happens here on the UI thread. The
+            // flag is cleared first, so a change set during the redraw is drawn on the next tick.
             if (DrawTrackFlag) {
+                    DrawTrackFlag = false;
                     DrawTrack();
             }
-            DrawTrackFlag = false;
 
-            // Input threads add text to LenzInputLog. It is written out and cleared here, so
-            // controls are only touched from the UI thread.
+            // Input threads add text to LenzInputLog. It is taken and cleared here under its lock,
+            // so controls are only touched from the UI thread and no appended line is lost.
             if( LenzInputLog.Length > 0 ) {
+                string inputLog;
+                lock (LenzInputLogLock) { inputLog = LenzInputLog; LenzInputLog = ""; }
                 if (logging > 0) {
                     if (LogFile != null && logFileToolStripMenuItem.Checked) {
-                        LogFile.Write(LenzInputLog);
+                        LogFile.Write(inputLog);
                     }
-                    textBox1.Text = LenzInputLog;
+                    textBox1.Text = inputLog;
                 }
-                LenzInputLog = "";
             }
 
             if (LogFile != null && logFileToolStripMenuItem.Checked) {
@@ -636,12 +638,12 @@ namespace TELLETRA
             layoutdata.routedata.Clear();
             layoutdata.textdata.Clear();
             var serializer = new XmlSerializer(typeof(LayoutData));
-            var reader = new FileStream(fileName, FileMode.Open);
-            layoutdata = (LayoutData)serializer.Deserialize(reader);
+            using (var reader = new FileStream(fileName, FileMode.Open)) {
+                layoutdata = (LayoutData)serializer.Deserialize(reader);
+            }
             if(layoutdata == null) {
                 layoutdata = new LayoutData();
             }
-            reader.Close();
 
 
             scaleCB.Text = layoutdata.scale.ToString() + "%";
@@ -749,7 +751,9 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
                 addToolStripMenuItem.Visible = false;
                 routesToolStripMenuItem.Visible = false;
                 moveTrackToolStripMenuItem.Visible = false;
-                moveTrackToolStripMenuItem.Checked = false;
+                // Leaving edit mode ends a move as unchecking Move Track does: overlaps are
+                // removed and the selection is dropped, so arrow keys no longer move tiles.
+                if (moveTrackToolStripMenuItem.Checked) MoveTrack_click(null, EventArgs.Empty);
                 textTableToolStripMenuItem.Visible = false;
                 toolStripMenuItem6.Visible = false;
                 logging = 2;
@@ -761,7 +765,7 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
                 addToolStripMenuItem.Visible = false;
                 routesToolStripMenuItem.Visible = false;
                 moveTrackToolStripMenuItem.Visible = false;
-                moveTrackToolStripMenuItem.Checked = false;
+                if (moveTrackToolStripMenuItem.Checked) MoveTrack_click(null, EventArgs.Empty);
                 textTableToolStripMenuItem.Visible = false;
                 toolStripMenuItem6.Visible = false;
                 logging = 2;
@@ -938,10 +942,10 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
 
         private void deleteToolStripMenuItem_Click(object sender, EventArgs e) {
             if (MouseTrack != null) {
-                // Routes are checked before the tile is removed, so a route that used this tile as
-                // from or to is not pruned by this check.
-                CheckRoutesTable();
+                // Routes are checked after the tile is removed, so its block number is pruned from
+                // every route's member lists. A route that used it as from or to stays.
                 lock (layoutdata.trackdata) layoutdata.trackdata.Remove(MouseTrack);
+                CheckRoutesTable();
                 layoutChanged=true;
             }
             DrawTrack();
@@ -2462,7 +2466,7 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
         }
 
         public static void LenzLog(string m) {
-            LenzInputLog += (TimeStr() + m + "\r\n");
+            lock (LenzInputLogLock) LenzInputLog += (TimeStr() + m + "\r\n");
         }
 
         /* Lenz doesn't send identifiers for message starts and ends, so a whole lot of nonsense to get this supporter */
@@ -2494,7 +2498,13 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
                         }
                     }
                 }
-                catch {
+                catch (Exception ex) {
+                    // A failed read means the port or socket is gone. It is logged, unless the link
+                    // is being shut down, and the loop ends.
+                    if (LenzShutdown == false) {
+                        LenzLog("Lenz input stopped: " + ex.Message);
+                    }
+                    break;
                 }
                 // Each pass handles one frame from the front of the buffer. The loop repeats while
                 // bytes are left, so one read that holds several frames is handled frame by frame.
@@ -2526,7 +2536,8 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
                         else
                         if( Incnt[3] == 3 && Incnt[4] == 2 ) {
                             LenzLog("Lenz 9x01 Unknown error");
-                            // This reply sends a two byte frame back at once, on the input thread.
+                            // This reply sends a two byte frame back at once, on the input thread,
+                            // which does not wait for a reply to it.
                             LenzWrite(new byte[] { 0x20, 0x20 }, 2, TELLETRA.Form1.OPDELAY);
                             LenzError = 3;
                         }
@@ -2738,6 +2749,12 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
             else if (LenzCom != null && LenzCom.IsOpen) {
                 LenzCom.Write(writebuffer,0,l);
             }
+            // Only the input thread sets LenzOK and LenzError, so a frame it sends itself is not
+            // waited for, repeated or spaced out.
+            if (Thread.CurrentThread == Lenzinputtask) {
+                return;
+            }
+
             // This waits at most about 49 ms for an OK or an error. Without an OK the same frame
             // is sent once more, including after an error reply.
             cnt = 50;
