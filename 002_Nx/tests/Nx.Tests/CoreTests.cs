@@ -79,7 +79,7 @@ public class CoreTests
     {
         var x = TempDir(null);
         CopyTree(Path.Combine(RepoRoot, "002_Nx/src/Nx"), Path.Combine(x, "nextui/src/NextUI.Cli"));
-        CopyTree(Path.Combine(RepoRoot, "001_NextUIPublish/src"), Path.Combine(x, "001_NextUIPublish/src"));
+        CopyTree(Path.Combine(RepoRoot, "NextUI.Publish/src"), Path.Combine(x, "NextUI.Publish/src"));
         var app = Path.Combine(x, "MyApp");
         Write(app, "MyApp.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\" />");
         Assert.Equal(0, Run(app, "init").ExitCode);
