@@ -9,9 +9,9 @@ public sealed record GatewayProductReleaseManifestRequest
 
     public string OutputRoot { get; init; } = "artifacts/gateway";
 
-    public string Version { get; init; } = "1.0.0";
+    public string Version { get; init; } = GatewayProductReleaseManifestDefaults.Version;
 
-    public string Channel { get; init; } = "dev";
+    public string Channel { get; init; } = GatewayProductReleaseManifestDefaults.Channel;
 
     public string? BaseUrl { get; init; }
 
@@ -69,7 +69,7 @@ public static class GatewayProductReleaseManifestWriter
         var channel = RequireValue(request.Channel, nameof(request.Channel));
         var artifacts = DiscoverArtifacts(outputPath, request.BaseUrl);
         return new GatewayProductReleaseManifest(
-            Product: "nextui-gateway",
+            Product: GatewayProductReleaseManifestDefaults.Product,
             Version: version,
             Channel: channel,
             CreatedAtUtc: DateTimeOffset.UtcNow,

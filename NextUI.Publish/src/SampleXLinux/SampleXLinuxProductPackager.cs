@@ -123,7 +123,7 @@ public sealed class SampleXLinuxProductPackager
             reporter.Info($"Dry run: dotnet {string.Join(' ', publishArguments)}");
             if (planned.ArchivePath != null) reporter.Info($"Dry run: write {planned.ArchivePath}");
             reporter.Info($"Dry run: dpkg-deb --root-owner-group --build {Path.Combine(staging, "deb")} {planned.DebianPackagePath}");
-            if (planned.RpmPackagePath != null) reporter.Info($"Dry run: rpmbuild -bb --target {rpmArch} {Path.Combine(staging, "rpm", "samplex.spec")}");
+            if (planned.RpmPackagePath != null) reporter.Info($"Dry run: rpmbuild -bb --target {rpmArch} {Path.Combine(staging, "rpm", $"{PackageName}.spec")}");
             reporter.Info($"Dry run: write {appDir}");
             if (planned.AppDirArchivePath != null) reporter.Info($"Dry run: write {planned.AppDirArchivePath}");
             if (planned.AppImagePath != null) reporter.Info($"Dry run: appimagetool {appDir} {planned.AppImagePath}");
@@ -214,7 +214,7 @@ public sealed class SampleXLinuxProductPackager
 
         Directory.CreateDirectory(topDirectory);
         var rpmVersion = version.Replace('-', '~');
-        var spec = Path.Combine(topDirectory, "samplex.spec");
+        var spec = Path.Combine(topDirectory, $"{PackageName}.spec");
         File.WriteAllText(spec, $$"""
             Name: {{PackageName}}
             Version: {{rpmVersion}}

@@ -25,11 +25,7 @@ public sealed class StoreReceiptStore
 		File.WriteAllText(path, JsonSerializer.Serialize(receipt, JsonOptions));
 	}
 
-	public StoreUploadReceipt? TryLoad(AppPublishRequest request)
-	{
-		var path = GetReceiptPath(request);
-		return TryLoad(path);
-	}
+	public StoreUploadReceipt? TryLoad(AppPublishRequest request) => TryLoad(GetReceiptPath(request));
 
 	/// <summary>
 	/// Returns null only when the file is missing. Malformed JSON throws instead, and a file
