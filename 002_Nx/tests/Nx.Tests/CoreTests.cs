@@ -77,10 +77,10 @@ public class CoreTests
     [Fact]
     public void Bash_launcher_runs_a_source_checkout()
     {
-        var x = TempDir(null);
-        CopyTree(Path.Combine(RepoRoot, "002_Nx/src/Nx"), Path.Combine(x, "nextui/src/NextUI.Cli"));
-        CopyTree(Path.Combine(RepoRoot, "NextUI.Publish/src"), Path.Combine(x, "NextUI.Publish/src"));
-        var app = Path.Combine(x, "MyApp");
+        var workspace = TempDir(null);
+        CopyTree(Path.Combine(RepoRoot, "002_Nx/src/Nx"), Path.Combine(workspace, "nextui/src/NextUI.Cli"));
+        CopyTree(Path.Combine(RepoRoot, "NextUI.Publish/src"), Path.Combine(workspace, "NextUI.Publish/src"));
+        var app = Path.Combine(workspace, "MyApp");
         Write(app, "MyApp.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\" />");
         Assert.Equal(0, Run(app, "init").ExitCode);
         File.WriteAllText(Path.Combine(app, "nx.csx"), "LogInfo(\"script loaded\");");

@@ -168,7 +168,7 @@ public static class InitCommand {
         var nxJsonPath = Path.Combine(rootDir, "nx.json");
 
 
-        // Step 3.3.2: 只在 nx.json 不存在时创建模板，并同时写入 runTargets
+        // 只在 nx.json 不存在时创建模板，并同时写入 runTargets
         if (!File.Exists(nxJsonPath)) {
             AnsiConsole.MarkupLine("[blue]正在生成 nx.json 配置...[/]");
             var folderName = Path.GetFileName(rootDir);

@@ -343,7 +343,7 @@ internal static class DockerComposeDeployer
         // The archive goes to appRoot itself and is removed after docker load; the metadata goes
         // to shared/, which QueryMetadata reads when no current-link metadata exists.
         Rsync(context, host, [imageArchive], $"{resolved.Environment.AppRoot}/", dryRun);
-        string localMetadataPath = Path.Combine(build.PublishDirectory, ".nextui-deploy.json");
+        string localMetadataPath = Path.Combine(build.PublishDirectory, DeployMetadataManager.FileName);
         Rsync(context, host, [localMetadataPath], $"{resolved.Environment.AppRoot}/shared/", dryRun);
 
         // Full deploys stop the whole stack with down --remove-orphans before up -d, so services
@@ -479,8 +479,8 @@ $"{DockerPrefix(docker)}docker compose {ComposeFileArguments(docker.ComposeFiles
         NxDeployDockerComposeConfig docker = resolved.Environment.Docker!;
         // Metadata under the current link, written with a package release, is preferred. The
         // shared copy is a fallback left by full-image deploys.
-        string releaseMetadata = CombineRemote(resolved.Environment.AppRoot, docker.CurrentLink, ".nextui-deploy.json");
-        string sharedMetadata = CombineRemote(resolved.Environment.AppRoot, "shared", ".nextui-deploy.json");
+        string releaseMetadata = CombineRemote(resolved.Environment.AppRoot, docker.CurrentLink, DeployMetadataManager.FileName);
+        string sharedMetadata = CombineRemote(resolved.Environment.AppRoot, "shared", DeployMetadataManager.FileName);
         string remoteCommand =
 $"if [ -f '{EscapeForSingleQuotedBash(releaseMetadata)}' ]; then\n" +
 $"  cat '{EscapeForSingleQuotedBash(releaseMetadata)}'\n" +

@@ -56,12 +56,12 @@ public static class SpecKitPointer
         // The region is the first END after a BEGIN, paired with the last BEGIN before that END, so
         // an orphan BEGIN above it stays user text. With no such pair (an orphan BEGIN or a lone
         // END only) a fresh region is appended at the end of the file.
-        var e = raw.IndexOf(EndMarker, Math.Max(0, raw.IndexOf(BeginPrefix, StringComparison.Ordinal)), StringComparison.Ordinal);
-        var b = e < 0 ? -1 : raw.LastIndexOf(BeginPrefix, e, StringComparison.Ordinal);
-        if (b >= 0 && e > b)
+        var end = raw.IndexOf(EndMarker, Math.Max(0, raw.IndexOf(BeginPrefix, StringComparison.Ordinal)), StringComparison.Ordinal);
+        var begin = end < 0 ? -1 : raw.LastIndexOf(BeginPrefix, end, StringComparison.Ordinal);
+        if (begin >= 0 && end > begin)
         {
-            var before = raw[..b];
-            var after = raw[(e + EndMarker.Length)..];
+            var before = raw[..begin];
+            var after = raw[(end + EndMarker.Length)..];
             var updated = before + region + after;
             // Equal text means the hash and body are unchanged, so the file is left untouched and
             // sync stays idempotent.
