@@ -78,7 +78,7 @@ public class CoreTests
     public void Bash_launcher_runs_a_source_checkout()
     {
         var workspace = TempDir(null);
-        CopyTree(Path.Combine(RepoRoot, "002_Nx/src/Nx"), Path.Combine(workspace, "nextui/src/NextUI.Cli"));
+        CopyTree(Path.Combine(RepoRoot, "Nx/src/Nx"), Path.Combine(workspace, "nextui/src/NextUI.Cli"));
         CopyTree(Path.Combine(RepoRoot, "NextUI.Publish/src"), Path.Combine(workspace, "NextUI.Publish/src"));
         var app = Path.Combine(workspace, "MyApp");
         Write(app, "MyApp.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\" />");
