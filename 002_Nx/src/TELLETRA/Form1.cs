@@ -2475,7 +2475,7 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
         public static bool LenzOK = false;
         public static int LenzError = -1;
         public static void Lenzinputtaskloop() {
-            byte[] Incnt = new byte[256];
+            byte[] inbuf = new byte[256];
             int incnt = 0;
 
             // The loop runs until LenzShutdown is set. FormClosing and OpenLenzComPort set it and
@@ -2488,13 +2488,13 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
                     // copies each char into a byte, which relies on each received byte arriving as
                     // one char.
                     if( LenzInterface == 2 && socket != null ) { // Ethernet Lenz
-                        incnt = socket.Receive(Incnt);
+                        incnt = socket.Receive(inbuf);
                     } else 
                     if (LenzCom != null && LenzCom.IsOpen && LenzCom.BytesToRead > 0) {
                         Lenzline = LenzCom.ReadExisting();
-                        incnt = Math.Min(Lenzline.Length, Incnt.Length);
+                        incnt = Math.Min(Lenzline.Length, inbuf.Length);
                         for (int j = 0; j < incnt; j++) {
-                            Incnt[j] = (byte)Lenzline[j];
+                            inbuf[j] = (byte)Lenzline[j];
                         }
                     }
                 }
@@ -2511,15 +2511,15 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
                 while(incnt > 0) {
                     string log = "";
                     for (int j = 0; j < incnt; j++) {
-                        log = log + Incnt[j].ToString("X2") + " ";
+                        log = log + inbuf[j].ToString("X2") + " ";
                     }
                     LenzLog("Lenz > " + log);
                     // The command station sends no frame delimiters. Leading bytes are dropped one
                     // at a time until the buffer starts with 0xFF or 0x3F, and the header is then
                     // read from index 2.
-                    while(incnt > 0 && Incnt[0] != 0xff && Incnt[0] != 0x3f) {
+                    while(incnt > 0 && inbuf[0] != 0xff && inbuf[0] != 0x3f) {
                         for(int j = 0; j < (incnt - 1); j++) {
-                            Incnt[j] = Incnt[j+1];
+                            inbuf[j] = inbuf[j+1];
                         }
                         incnt--;
                     }
@@ -2528,13 +2528,13 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
                     if (incnt <= 0) break;
                     // Index 2 holds the header after the two sync bytes. Indexes 3 and 4 hold data
                     // or the XOR byte, which the matches below compare in pairs.
-                    if( Incnt[2] == 1 ) {       /* message 01 */
-                        if( Incnt[3] == 4 && Incnt[4] == 5 ) {
+                    if( inbuf[2] == 1 ) {       /* message 01 */
+                        if( inbuf[3] == 4 && inbuf[4] == 5 ) {
                             LenzOK = true;
                             LenzLog("Lenz 0x01 General OK");
                         }
                         else
-                        if( Incnt[3] == 3 && Incnt[4] == 2 ) {
+                        if( inbuf[3] == 3 && inbuf[4] == 2 ) {
                             LenzLog("Lenz 9x01 Unknown error");
                             // This reply sends a two byte frame back at once, on the input thread,
                             // which does not wait for a reply to it.
@@ -2542,44 +2542,44 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
                             LenzError = 3;
                         }
                         else
-                        if( (Incnt[3] == 1 && Incnt[4] == 0) ||		/* 9x01 errors */
-                            (Incnt[3] == 2 && Incnt[4] == 3) ||
-                            (Incnt[3] == 5 && Incnt[4] == 4) ||
-                            (Incnt[3] == 6 && Incnt[4] == 7) )
+                        if( (inbuf[3] == 1 && inbuf[4] == 0) ||		/* 9x01 errors */
+                            (inbuf[3] == 2 && inbuf[4] == 3) ||
+                            (inbuf[3] == 5 && inbuf[4] == 4) ||
+                            (inbuf[3] == 6 && inbuf[4] == 7) )
                             {
-                                LenzLog("Lenz 9x01 Error " + Incnt[3] );
-                                LenzError = Incnt[3];
+                                LenzLog("Lenz 9x01 Error " + inbuf[3] );
+                                LenzError = inbuf[3];
                             }
                         else {
-                            LenzLog("Lenz 0x01 unexpected " + Incnt[3].ToString("X2") );
+                            LenzLog("Lenz 0x01 unexpected " + inbuf[3].ToString("X2") );
                         }
                     } else
-                    if( Incnt[2] == 0x3f ) { /* loco inquiry ok message */
+                    if( inbuf[2] == 0x3f ) { /* loco inquiry ok message */
                         LenzOK = true;
                         LenzLog("Lenz loco inquiry ok");
                         Lenzline = "";
                     } else
-                    if( ( Incnt[2] >= 0x44 ) && ( ( Incnt[2] & 0xf0 ) == 0x40 ) ) /* Lenz RS feedback */ {
+                    if( ( inbuf[2] >= 0x44 ) && ( ( inbuf[2] & 0xf0 ) == 0x40 ) ) /* Lenz RS feedback */ {
                         LenzLog("Lenz RS feedback");
                         // An RS feedback header 0x4N carries N bytes as address and data pairs.
                         // For example, 0x44 gives rslen 8, so j takes the values 3 and 5, which
                         // are two pairs.
-                        int rslen = ( Incnt[2] & 0xf ) + 4;
+                        int rslen = ( inbuf[2] & 0xf ) + 4;
                         for( int j = 3; j < ( rslen - 1 ); j += 2 ) {
-                            RSfeedback( Incnt[j], Incnt[j+1] );
+                            RSfeedback( inbuf[j], inbuf[j+1] );
                         }
                     } else
-                    if( Incnt[2] == 0x42 ) {
-                        LenzLog("Accessory Information " + Incnt[3].ToString("X2") + " " + Incnt[4].ToString("X2"));
+                    if( inbuf[2] == 0x42 ) {
+                        LenzLog("Accessory Information " + inbuf[3].ToString("X2") + " " + inbuf[4].ToString("X2"));
                     } else
-                    if( Incnt[2] == 0x61 ) {
-                        if( Incnt[3] == 0x00 && Incnt[4] == 0x61 ) {
+                    if( inbuf[2] == 0x61 ) {
+                        if( inbuf[3] == 0x00 && inbuf[4] == 0x61 ) {
                             LenzLog("Lenz Track power off");
                             LenzOK = true;
                             LenzTrackPower = 0;
                             DrawTrackFlag = true;
                         } else
-                        if( Incnt[3] == 0x01 && Incnt[4] == 0x60 ) {
+                        if( inbuf[3] == 0x01 && inbuf[4] == 0x60 ) {
                             LenzLog("Lenz Normal operation resumed");
                             LenzOK = true;
                             LenzTrackPower = 1;
@@ -2592,10 +2592,10 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
                             }
                             DrawTrackFlag = true;
                         } else
-                        if( Incnt[3] == 0x02 && Incnt[4] == 0x63 ) {
+                        if( inbuf[3] == 0x02 && inbuf[4] == 0x63 ) {
                             LenzLog("Lenz Enter service mode");
                         } else
-                        if( Incnt[3] == 0x81 && Incnt[4] == 0xe0 ) {
+                        if( inbuf[3] == 0x81 && inbuf[4] == 0xe0 ) {
                             LenzLog("CS busy");
                         } else
                         {
@@ -2603,10 +2603,10 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
                             LenzOK = true;
                         }
                     } else
-                    if( Incnt[2] == 0x62 ) {
-                        if( Incnt[3] == 0x22 ) {
+                    if( inbuf[2] == 0x62 ) {
+                        if( inbuf[3] == 0x22 ) {
                             string operation = "";
-                            if( Incnt[4] == 0x00 ) {
+                            if( inbuf[4] == 0x00 ) {
                                 operation += "OK ";
                                 LenzOK = true;
                                 LenzTrackPower = 1;
@@ -2617,25 +2617,25 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
                                 }
                                 DrawTrackFlag = true;
                             }
-                            if( ( Incnt[4] & 0x01 ) == 0x01 ) {
+                            if( ( inbuf[4] & 0x01 ) == 0x01 ) {
                                 operation += "emergency off ";
                                 LenzOK = true;
                                 LenzTrackPower = 0;
                                 DrawTrackFlag = true;
                             }
-                            if( ( Incnt[4] & 0x02 ) == 0x02 ) {
+                            if( ( inbuf[4] & 0x02 ) == 0x02 ) {
                                 operation += "emergency stop ";
                                 LenzOK = true;
                                 LenzTrackPower = 0;
                                 DrawTrackFlag = true;
                             }
-                            if( ( Incnt[4] & 0x08 ) == 0x08 ) {
+                            if( ( inbuf[4] & 0x08 ) == 0x08 ) {
                                 operation += "service mode ";
                             }
-                            if( ( Incnt[4] & 0x40 ) == 0x40 ) {
+                            if( ( inbuf[4] & 0x40 ) == 0x40 ) {
                                 operation += "power up ";
                             }
-                            if( ( Incnt[4] & 0x80 ) == 0x80 ) {
+                            if( ( inbuf[4] & 0x80 ) == 0x80 ) {
                                 operation += "ram error ";
                             }
 
@@ -2650,8 +2650,8 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
                             LenzLog("Lenz 0x62 msg not understood");
                         }
                     } else
-                    if( Incnt[2] == 0x81 ) {
-                        if( Incnt[3] == 0x00 ) {
+                    if( inbuf[2] == 0x81 ) {
+                        if( inbuf[3] == 0x00 ) {
                             LenzLog("Lenz Emergency stop all" );
                             LenzOK = true;
                             LenzTrackPower = 0;
@@ -2663,12 +2663,12 @@ private void newToolStripMenuItem_Click(object sender, EventArgs e)
                     // The frame length is the low nibble of the header plus 4. For example, a
                     // header of 0x42 gives 2 + 4 = 6 bytes. The bytes after this frame are moved
                     // to the front, and incnt shrinks by that length.
-                    int pktlen = ( Incnt[2] & 0xf ) + 4;
+                    int pktlen = ( inbuf[2] & 0xf ) + 4;
                     // If the read held only this frame, nothing is moved and incnt falls to zero
                     // or below, which ends the inner loop.
                     if( incnt > pktlen ) {
                         for(int j = 0; j < incnt - pktlen; j++) {
-                            Incnt[j] = (byte)Incnt[j + pktlen];
+                            inbuf[j] = inbuf[j + pktlen];
                         }
                     }
                     incnt = incnt - pktlen;
